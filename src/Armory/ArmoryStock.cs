@@ -483,8 +483,8 @@ internal static class ArmoryStock
             {
                 // Only meads unlocked at or below this tier; an empty pool adds nothing even
                 // though the chance was rolled.
-                var pool = ArmoryCatalog.ExtraMeads.Where(m => m.UnlockTier <= tier).ToList();
-                var item = pool.Count > 0 ? MakeItem(pool[rng.Next(pool.Count)].Prefab, 1) : null;
+                var pool = ArmoryCatalog.ExtraMeads.Where(m => m.Tier <= tier).ToList();
+                var item = pool.Count > 0 ? MakeItem(pool[rng.Next(pool.Count)].Item, 1) : null;
                 if (item != null) items.Add(item);
             }
         }

@@ -3219,7 +3219,7 @@ namespace ValhallaGauntlet.Run
         /// <summary>Corpse Blast: half fire, half blunt damage to every other monster of the wave within 4 m of the kill.</summary>
         private void Blast(Fighter f, ZDOID victim, Vector3 at, float damage)
         {
-            PerkFx.Broadcast(PerkFxKind.CorpseBlast, at);
+            PerkFx.Broadcast(PerkFxKind.Blast, at);
             // The effect plays even when no damage can be sent.
             if (ZRoutedRpc.instance == null || f.Self.IsNone()) return;
             float radius = 4f;

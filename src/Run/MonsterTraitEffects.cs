@@ -11,7 +11,7 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using Waves = ValhallaGauntlet.Waves.MonsterTraits;
+using MonsterTraits = ValhallaGauntlet.Waves.MonsterTraits;
 using MonsterTrait = ValhallaGauntlet.Waves.MonsterTrait;
 using ValhallaGauntlet.Arena;
 using ValhallaGauntlet.Bots;
@@ -167,7 +167,7 @@ internal sealed class MonsterTraitEffects : MonoBehaviour
             if (!local && !bot) continue;
             // Characters in the armory or away from any known arena are spared.
             if (KnownArenas.InArmory(c.transform.position) ||
-                !KnownArenas.Near(c.transform.position)) continue;
+                !KnownArenas.Near(c.transform.position, 0f)) continue;
             Vector3 center = c.GetCenterPoint();
             // 16 is 4 squared, matching the 4 m ring: a center 3 m away (9) is hit, one 5 m away
             // (25) is not.
@@ -236,7 +236,7 @@ internal sealed class MonsterTraitEffects : MonoBehaviour
             // Any monster with traits shows their names in brackets after its usual hover name.
             MonsterTrait traits = MonsterTraitEffects.Traits(__instance);
             if (traits != MonsterTrait.None)
-                __result += " [" + Waves.Names(traits) + "]";
+                __result += " [" + MonsterTraits.Names(traits) + "]";
         }
     }
 
@@ -285,7 +285,7 @@ internal sealed class MonsterTraitEffects : MonoBehaviour
             // A player's hit counts only when the attacker belongs to the run the player is in.
             if (__instance.IsPlayer() && RunSnapshot.ActiveRun !=
                 GauntletSpawner.GetRunId(attacker)) return;
-            if (!KnownArenas.Near(__instance.transform.position) ||
+            if (!KnownArenas.Near(__instance.transform.position, 0f) ||
                 KnownArenas.InArmory(__instance.transform.position)) return;
             __state = __instance.GetHealth();
         }
@@ -298,8 +298,8 @@ internal sealed class MonsterTraitEffects : MonoBehaviour
             var attacker = hit.GetAttacker();
             if (!attacker || attacker.IsDead() ||
                 !MonsterTraitEffects.Has(attacker, MonsterTrait.Vampiric)) return;
-            // Waves.Leech works out the heal from the health before and after the damage.
-            float leech = Waves.Leech(__state, __instance.GetHealth());
+            // MonsterTraits.Leech works out the heal from the health before and after the damage.
+            float leech = MonsterTraits.Leech(__state, __instance.GetHealth());
             if (leech > 0f) attacker.Heal(leech, true);
         }
     }

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using ValhallaGauntlet.Client;
 
 namespace ValhallaGauntlet.Run
 {

@@ -1,19 +1,9 @@
 /*
- * Declares the trap kinds a run can place, the per-run trap settings and the idle, warning and
- * flame states a fire vent steps through.
+ * Declares the per-run trap settings and the idle, warning and flame states a fire vent steps
+ * through. The trap kinds themselves are declared with the trap layouts in TrapPlan.cs.
  */
 namespace ValhallaGauntlet.Run
 {
-    /// <summary>
-    /// Hazard traps that can appear during a run.
-    /// </summary>
-    internal enum TrapKind
-    {
-        Spikes,
-        FireVent,
-        Sweeper
-    }
-
     /// <summary>
     /// Resolved trap settings for a run. Traps don't appear while <see cref="Enabled"/> is false.
     /// </summary>

@@ -139,7 +139,7 @@ namespace ValhallaGauntlet.Ui
             CurseEffects.LavaState lava = CurseEffects.LocalLava;
             // With the state off or no local player the overlay is only hidden, never destroyed,
             // so it can be reused later.
-            if (lava == CurseEffects.LavaState.Off || !Player.m_localPlayer)
+            if (lava == CurseEffects.LavaState.None || !Player.m_localPlayer)
             {
                 if (lavaRoot)
                     lavaRoot.SetActive(false);
