@@ -58,6 +58,9 @@ public static partial class GameWorld
         game.SpawnPlayer(game.m_spawnPoint);
     }
 
+    /// <summary>Forgets the local player's saved character, so the next world starts a new one.</summary>
+    public static void NewProfile() => Game.s_profile = null;
+
     /// <summary>Ends the world: every object of the scene is destroyed; prefabs and console commands stay.</summary>
     public static void Stop()
     {
@@ -89,7 +92,7 @@ public partial class Game : MonoBehaviour
     public float m_respawnDelay = 10f;
 
     [NonSerialized] internal bool m_shuttingDown;
-    private static PlayerProfile s_profile;
+    internal static PlayerProfile s_profile;
     private bool m_requestRespawn;
     private bool m_waitingForRespawn;
     private float m_respawnWait;
