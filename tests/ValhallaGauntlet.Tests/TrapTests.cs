@@ -47,7 +47,7 @@ namespace ValhallaGauntlet.Tests
         }
 
         [Fact]
-        public void TrapModelsAreBuiltSteppedFromTheClockAndRemoved()
+        public void VentAndLogModelsFollowTheClockHurtWhatTheyReachAndAreRemoved()
         {
             TestWorld.Start();
             try
@@ -61,21 +61,40 @@ namespace ValhallaGauntlet.Tests
                 Transform fire = vent.GetComponentsInChildren<Transform>(true).Single(t => t.name == "trap_fire");
                 Transform beam = log.Find("beam");
                 Assert.False(fire.gameObject.activeSelf);
+                Character burnt = Spawn("Greydwarf", vent.position), swept = Spawn("Troll", log.position), over = Spawn("Troll", log.position);
+                float[] health = { burnt.GetHealth(), swept.GetHealth(), over.GetHealth() };
 
                 TestWorld.Run("arena skip");
                 double armedAt = ZNet.instance.GetTimeSeconds();
                 var seen = new HashSet<VentState>();
-                for (int i = 0; i < 20; i++)
+                var burns = new List<VentState>();
+                for (float t = 0f; t < 10f; t += TestWorld.Frame)
                 {
-                    TestWorld.Step(0.5f);
+                    // One stands on the vent, one on the log's line, one a metre above that line (a jump).
+                    burnt.transform.position = vent.position;
+                    swept.transform.position = log.position + beam.forward * 1.5f;
+                    over.transform.position = swept.transform.position + Vector3.up;
+                    float before = burnt.GetHealth();
+                    TestWorld.Step(TestWorld.Frame);
+
                     double since = ZNet.instance.GetTimeSeconds() - armedAt;
                     VentState state = TrapPlan.Vent(Slot(vent), since);
                     seen.Add(state);
                     Assert.Equal(state != VentState.Idle, fire.gameObject.activeSelf);
                     Assert.Equal(state == VentState.Flame, fire.localScale.y > 1f);
                     Assert.True(Quaternion.Angle(Quaternion.Euler(0f, TrapPlan.SweeperAngle(Slot(log), since), 0f), beam.localRotation) < 1f);
+                    if (burnt.GetHealth() < before)
+                    {
+                        burns.Add(state);
+                    }
                 }
+
                 Assert.Equal(3, seen.Count);
+                // Tier 0: a vent's flame takes 5; a log takes 12, once every 1.5 s from the grace's end at 3 s.
+                Assert.NotEmpty(burns);
+                Assert.All(burns, state => Assert.Equal(VentState.Flame, state));
+                Assert.Equal(health[0] - 5f * burns.Count, burnt.GetHealth());
+                Assert.Equal(new[] { health[1] - 12f * 5, health[2] }, new[] { swept.GetHealth(), over.GetHealth() });
 
                 TestWorld.Run("arena stop");
                 TestWorld.Step(0.1f);
