@@ -184,8 +184,8 @@ public partial class Door : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-/// <summary>A chest: an inventory of m_width by m_height slots.</summary>
-public partial class Container : MonoBehaviour
+/// <summary>A chest: an inventory of m_width by m_height slots, opened with the use key.</summary>
+public partial class Container : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "chest";
     public int m_width = 3;
@@ -200,6 +200,28 @@ public partial class Container : MonoBehaviour
     }
 
     public Inventory GetInventory() => m_inventory;
+
+    public string GetHoverName() => Localization.instance.Localize(m_name);
+
+    /// <summary>The name and what is inside, since the stand-in has no container window to show it.</summary>
+    public string GetHoverText()
+    {
+        List<string> items = m_inventory.GetAllItems().ConvertAll(i => (i.m_stack > 1 ? i.m_stack + " " : "")
+            + i.m_shared.m_name + (i.m_quality > 1 ? " (" + i.m_quality + " stars)" : ""));
+        return Localization.instance.Localize(items.Count == 0 ? m_name + " (empty)"
+            : $"{m_name} ({string.Join(", ", items)})\n[<color=yellow><b>$KEY_Use</b></color>] Take all");
+    }
+
+    /// <summary>Opening the chest: with no window to move items by hand, the user takes all that fits.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !m_nview || !m_nview.IsValid()) return false;
+        if (!m_nview.IsOwner()) m_nview.ClaimOwnership();
+        user.GetInventory().MoveAll(m_inventory);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>A crafting station.</summary>
