@@ -1044,6 +1044,7 @@ namespace ValhallaGauntlet.Run
                     return "No run is on.";
                 case RunPhase.Intermission:
                     PhaseTimer = 0;      // Update picks this up and starts the wave this frame
+                    warned = true;       // so the ten-second warning doesn't go out as it starts
                     return "Starting wave " + Wave + " now.";
                 default:
                     // Despawned monsters leave mobs without counting as kills, and the queue is

@@ -251,7 +251,9 @@ namespace ValhallaGauntlet.Tests
                 Assert.Contains("Wave 1 (Normal) | Intermission 90s | alive 0 | queued 0 | kills 0 | fighters: Stranger",
                     TestWorld.Run("arena status"));
 
-                Assert.Contains("Starting wave 1 now.", Gauntlet.StartWave());
+                string starting = Gauntlet.StartWave();
+                Assert.Contains("Starting wave 1 now.", starting);
+                Assert.DoesNotContain("Wave 1 in 10 seconds!", starting);
                 int spawned = Gauntlet.Monsters().Length;
                 Assert.True(spawned > 0);
                 Assert.Contains("Wave 1 (Normal) [Normal, Meadows] | Spawning | next group of " + spawned + " within",
