@@ -313,12 +313,16 @@ namespace ValhallaGauntlet.Tests
             // Under 30% health Executioner adds 30%: 10 × 1.5 = 15, and 24 with the elements.
             Strike(boars[1], 10f);
             Assert.Equal(250f - 24f, boars[1].GetHealth(), 2);
-            // A hit of someone else's takes none of it.
+            // Someone else's hit, and a tick of the player's poison, take none of it.
             var other = new HitData();
             other.m_damage.m_damage = 10f;
             other.SetAttacker(boars[1]);
             boars[0].Damage(other);
-            Assert.Equal(1000f - 29.2f, boars[0].GetHealth(), 2);
+            var tick = new HitData { m_hitType = HitData.HitType.Poisoned };
+            tick.m_damage.m_poison = 10f;
+            tick.SetAttacker(Me);
+            boars[0].Damage(tick);
+            Assert.Equal(1000f - 39.2f, boars[0].GetHealth(), 2);
         }
 
         [Fact]
@@ -380,6 +384,10 @@ namespace ValhallaGauntlet.Tests
             Bite(boars[0], 10f);
             Assert.Equal(996f, boars[0].GetHealth(), 2);
             Assert.Equal(25f - 7.6f, Me.GetHealth(), 2);
+            // A burning tick is neither sent back nor softened.
+            Bite(boars[0], 5f, HitData.HitType.Burning);
+            Assert.Equal(996f, boars[0].GetHealth(), 2);
+            Assert.Equal(25f - 12.6f, Me.GetHealth(), 2);
 
             // Undying: a killing blow leaves 1 health, and the next two seconds nothing hurts.
             string saved = Capture(() => Bite(boars[0], 50f));
@@ -529,9 +537,9 @@ namespace ValhallaGauntlet.Tests
         }
 
         /// <summary>A monster's hit on the player.</summary>
-        private static void Bite(Character monster, float damage)
+        private static void Bite(Character monster, float damage, HitData.HitType type = HitData.HitType.EnemyHit)
         {
-            var hit = new HitData { m_hitType = HitData.HitType.EnemyHit, m_point = Me.GetCenterPoint() };
+            var hit = new HitData { m_hitType = type, m_point = Me.GetCenterPoint() };
             hit.m_dir = (Me.transform.position - monster.transform.position).normalized;
             hit.m_damage.m_damage = damage;
             hit.SetAttacker(monster);
