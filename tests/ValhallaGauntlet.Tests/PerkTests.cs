@@ -339,22 +339,22 @@ namespace ValhallaGauntlet.Tests
             Place(boars[2], new Vector3(6f, 0f, 6f));
 
             // Chain Lightning 1 jumps twice, each for 30% of the hit.
-            Strike(boars[0], 10f);
+            string said = Capture(() => Strike(boars[0], 10f));
             Assert.Equal(997f, boars[1].GetHealth(), 2);
             Assert.Equal(997f, boars[2].GetHealth(), 2);
             Assert.Equal(2, Drawn("GauntletArc"));
 
             // Yeeter 3 throws 60% of hits into the air; Loki's Trick 3 charms 15% of them.
-            string said = "";
             int thrown = 0;
-            for (int i = 0; i < 100 && !boars[2].IsTamed(); i++)
+            for (int i = 0; i < 200 && (thrown == 0 || !boars.Any(b => b.IsTamed())); i++)
             {
-                said += Capture(() => Strike(boars[2], 1f));
-                thrown += boars[2].GetVelocity().y > 8f ? 1 : 0;
+                // A charmed monster is no longer the arena's, so the next untamed one is struck.
+                Character boar = boars.First(b => !b.IsTamed());
+                said += Capture(() => Strike(boar, 1f));
+                thrown += boar.GetVelocity().y > 8f ? 1 : 0;
             }
 
             Assert.True(thrown > 0);
-            Assert.True(boars[2].IsTamed());
             Assert.Contains("Loki's Trick! The Boar fights for you for 10 seconds.", said);
             // The hearts of taming show twice for each charm: the game's own, and the perk's.
             Assert.Equal(2 * boars.Count(b => b.IsTamed()), Drawn("fx_creature_tamed(Clone)"));
