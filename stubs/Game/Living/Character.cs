@@ -250,7 +250,10 @@ public partial class Character : MonoBehaviour
         ApplyDamage(hit, true, true, modifier);
     }
 
-    /// <summary>Takes the hit's damage off the health in the ZDO; at zero the character dies.</summary>
+    /// <summary>
+    /// Takes the hit's damage off the health in the ZDO. At zero the character dies on its owner's
+    /// next frame (Update), so whoever measures the hit still finds the body, at zero health.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
@@ -259,7 +262,6 @@ public partial class Character : MonoBehaviour
         if (damage <= 0f) return;
         float health = GetHealth() - damage;
         m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Max(0f, health));
-        if (health <= 0f) OnDeath();
     }
 
     /// <summary>Dies: marked dead, loot dropped, then removed (a player's body stays for the respawn).</summary>

@@ -46,8 +46,9 @@ public partial class BaseAI : MonoBehaviour
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner() && m_character && !m_character.IsDead()) UpdateAI(Time.deltaTime);
     }
 
-    /// <summary>One step of thinking; false when this machine does not run the AI.</summary>
-    public virtual bool UpdateAI(float dt) => m_nview && m_nview.IsValid() && m_nview.IsOwner() && m_character && !m_character.IsDead();
+    /// <summary>One step of thinking; false when this machine does not run the AI, or the body is dying.</summary>
+    public virtual bool UpdateAI(float dt) => m_nview && m_nview.IsValid() && m_nview.IsOwner() && m_character && !m_character.IsDead()
+        && m_character.GetHealth() > 0f;
 
     /// <summary>Whether a and b fight each other: different sides, one of them on the players' side.</summary>
     public static bool IsEnemy(Character a, Character b)
