@@ -294,7 +294,8 @@ public static partial class GameContent
         };
     }
 
-    // Food by tier: each fills health and stamina (or eitr) while digested.
+    // Food by tier: each fills health and stamina (or eitr) while digested. Three of a tier give
+    // about the health of the mod's bots at that tier (120, and 40 more a tier).
     private static void AddFood(ObjectDB db, string list, int firstTier, bool eitr)
     {
         string[] tiers = list.Split('|');
@@ -304,7 +305,7 @@ public static partial class GameContent
             foreach (string name in Words(tiers[t]))
             {
                 ItemDrop.ItemData.SharedData food = NewItem(db, name, Type.Consumable, Skill.None, 10);
-                food.m_food = 10f + (eitr ? 8f : 10f) * tier;
+                food.m_food = eitr ? 10f + 8f * tier : 30f + 13f * tier;
                 food.m_foodStamina = 10f + (eitr ? 5f : 10f) * tier;
                 food.m_foodEitr = eitr ? 20f + 10f * tier : 0f;
                 food.m_foodBurnTime = 1200f + 300f * tier;

@@ -182,6 +182,9 @@ public partial class Player : Humanoid
         m_maxStamina = stamina;
         m_maxEitr = eitr;
         m_stamina = Mathf.Min(m_stamina, m_maxStamina);
+        // A fed body mends: a hundredth of the health pool a second, so a break between fights
+        // brings a player back to full.
+        if (m_foods.Count > 0 && GetHealth() < GetMaxHealth()) Heal(GetMaxHealth() * 0.01f * dt, false);
     }
 
     private void UpdateStamina(float dt)
