@@ -49,8 +49,11 @@ namespace ValhallaGauntlet.Example
             player.Interact(thing, false, alt);
         }
 
-        /// <summary>Walks up to the nearest living enemy and swings the weapon in hand at it.</summary>
-        public static void Attack()
+        /// <summary>
+        /// Walks up to the nearest living enemy (whose name holds <paramref name="name"/>, if one is
+        /// given) and swings the weapon in hand at it.
+        /// </summary>
+        public static void Attack(string name = "")
         {
             Player player = Player.m_localPlayer;
             if (!player)
@@ -61,6 +64,7 @@ namespace ValhallaGauntlet.Example
 
             Character enemy = Character.GetAllCharacters()
                 .Where(c => c != player && !c.IsDead() && !c.IsPlayer() && !c.IsTamed() && BaseAI.IsEnemy(player, c))
+                .Where(c => c.GetHoverName().IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
                 .OrderBy(c => Vector3.Distance(c.transform.position, player.transform.position))
                 .FirstOrDefault();
             if (!enemy)

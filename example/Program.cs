@@ -24,7 +24,7 @@ namespace ValhallaGauntlet.Example
         private const float FrameSeconds = 1f / 30f;
 
         private const string Help = "Type console commands (arena build, arena start 3 hard, …) or: /use [alt] <name>, " +
-                                    "/attack, /key <KeyCode>, /click <text>, /screen, /wait <seconds>, /quit";
+                                    "/attack [name], /key <KeyCode>, /click <text>, /screen, /wait <seconds>, /quit";
 
         private static int Main(string[] args)
         {
@@ -134,7 +134,7 @@ namespace ValhallaGauntlet.Example
                     Hands.Use(alt ? rest.Substring(4).Trim() : rest, alt);
                     break;
                 case "attack":
-                    Hands.Attack();
+                    Hands.Attack(rest);
                     break;
                 case "key":
                     if (Enum.TryParse(rest, true, out KeyCode key))
