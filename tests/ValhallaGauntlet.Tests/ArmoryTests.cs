@@ -433,6 +433,8 @@ namespace ValhallaGauntlet.Tests
             hit.m_damage.m_damage = 1e7f;
             if (by) hit.SetAttacker(by);
             c.Damage(hit);
+            // Death follows a fatal hit on the owner's next frame.
+            TestWorld.Step(TestWorld.Frame);
             return 0;
         }
 

@@ -438,7 +438,11 @@ namespace ValhallaGauntlet.Tests
             TestWorld.Step(TestWorld.Frame);
             Me.UseStamina(30f);
             float stamina = Me.GetStamina();
-            string killed = Capture(() => Strike(victim, 1000f));
+            string killed = Capture(() =>
+            {
+                Strike(victim, 1000f);
+                TestWorld.Step(TestWorld.Frame);
+            });
             Assert.True(victim.IsDead());
             Assert.Equal(900f, boars[0].GetHealth(), 2);
             Assert.Equal(1000f, boars[1].GetHealth(), 2);
