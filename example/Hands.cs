@@ -17,7 +17,8 @@ namespace ValhallaGauntlet.Example
     {
         /// <summary>
         /// Walks up to the nearest usable object whose name or hover name holds <paramref name="name"/>,
-        /// shows its hover text and presses use (or the alternative use) on it.
+        /// shows its hover text and presses use (or the alternative use) on it. With nothing usable
+        /// of that name, the player walks onto the nearest object of that name instead.
         /// </summary>
         public static void Use(string name, bool alt)
         {
@@ -35,7 +36,16 @@ namespace ValhallaGauntlet.Example
                 .FirstOrDefault();
             if (target == null)
             {
-                System.Console.WriteLine("Nothing called '" + name + "' to use.");
+                Transform place = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                    .Where(t => t.gameObject.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 && !t.IsChildOf(player.transform))
+                    .OrderBy(t => Vector3.Distance(t.position, player.transform.position))
+                    .FirstOrDefault();
+                if (place)
+                {
+                    WalkUpTo(player, place.position, 0f);
+                }
+
+                System.Console.WriteLine(place ? "Nothing to use on " + place.gameObject.name + "; you stand on it." : "Nothing called '" + name + "' here.");
                 return;
             }
 
@@ -47,6 +57,16 @@ namespace ValhallaGauntlet.Example
             }
 
             player.Interact(thing, false, alt);
+        }
+
+        /// <summary>Walks the given metres straight ahead.</summary>
+        public static void Walk(float metres)
+        {
+            Player player = Player.m_localPlayer;
+            if (player)
+            {
+                WalkUpTo(player, player.transform.position + player.transform.forward * metres, 0f);
+            }
         }
 
         /// <summary>
@@ -92,9 +112,16 @@ namespace ValhallaGauntlet.Example
             button.onClick.Invoke();
         }
 
-        /// <summary>Prints every text that is on screen now.</summary>
+        /// <summary>Prints the player's health and stamina, as the game's HUD shows them, and every text on screen now.</summary>
         public static void Screen()
         {
+            Player player = Player.m_localPlayer;
+            if (player)
+            {
+                System.Console.WriteLine("[screen] Health " + Mathf.CeilToInt(player.GetHealth()) + " / " + Mathf.CeilToInt(player.GetMaxHealth()) +
+                                         "   Stamina " + Mathf.CeilToInt(player.GetStamina()) + " / " + Mathf.CeilToInt(player.GetMaxStamina()));
+            }
+
             foreach (Text text in Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
             {
                 if (text.enabled && text.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(text.text))

@@ -24,7 +24,7 @@ namespace ValhallaGauntlet.Example
         private const float FrameSeconds = 1f / 30f;
 
         private const string Help = "Type console commands (arena build, arena start 3 hard, …) or: /use [alt] <name>, " +
-                                    "/attack [name], /key <KeyCode>, /click <text>, /screen, /wait <seconds>, /quit";
+                                    "/walk <metres>, /attack [name], /key <KeyCode>, /click <text>, /screen, /wait <seconds>, /quit";
 
         private static int Main(string[] args)
         {
@@ -132,6 +132,17 @@ namespace ValhallaGauntlet.Example
                 case "use":
                     bool alt = rest.StartsWith("alt ", StringComparison.OrdinalIgnoreCase);
                     Hands.Use(alt ? rest.Substring(4).Trim() : rest, alt);
+                    break;
+                case "walk":
+                    if (float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out float metres))
+                    {
+                        Hands.Walk(metres);
+                    }
+                    else
+                    {
+                        System.Console.WriteLine("usage: /walk <metres>");
+                    }
+
                     break;
                 case "attack":
                     Hands.Attack(rest);
