@@ -168,7 +168,9 @@ namespace ValhallaGauntlet.Tests
             TestWorld.Run("arena build");
             Assert.Contains("CURSE CHALLENGE: take on ", TestWorld.Run("arena start 2"));
             GauntletRuneStone stone = Object.FindObjectsByType<GauntletRuneStone>(FindObjectsSortMode.None).Single();
-            Player player = Player.m_localPlayer;
+            // The player votes again after the wave, so its rolled curses (a moon-gravity hiccup
+            // ending in a fall, say) and its monsters must not kill them.
+            Player player = Sturdy(Player.m_localPlayer);
 
             TestWorld.Capture(() => player.Interact(stone.gameObject, false, false), out string voted);
             Assert.Contains("You're in for the curse challenge. 1 of 1 for; it takes 1.", voted + TestWorld.Step(0.1f));
@@ -476,7 +478,14 @@ namespace ValhallaGauntlet.Tests
                 string printed = StepUntil(() => false, 8f);
                 Assert.Contains("[message] Musical chairs in ", printed);
                 PlayerAt(Inside);
-                printed = StepUntil(() => Vector3.Distance(bot.transform.position, Inside) < 1f, 4f);
+                // The bot, which would come to the player's side to fight, is held well away until
+                // the swap, so the two places it swaps are apart.
+                printed = "";
+                for (float t = 0f; t < 4f && Vector3.Distance(bot.transform.position, Inside) >= 1f; t += TestWorld.Frame)
+                {
+                    bot.transform.position = Inside + Vector3.right * 12f;
+                    printed += TestWorld.Step(TestWorld.Frame);
+                }
                 Assert.Contains("[message] MUSICAL CHAIRS! Everyone swaps places!", printed);
                 TestWorld.Step(1.5f);
                 Assert.True(Vector3.Distance(player.transform.position, Inside) > 3f, "the player went to the bot's place");

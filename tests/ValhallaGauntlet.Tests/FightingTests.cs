@@ -146,8 +146,14 @@ namespace ValhallaGauntlet.Tests
             string output = "";
             for (int t = 0; t < 90 && !output.Contains("beaten!"); t++)
             {
-                output += Swing() + TestWorld.Step(1f);
-                lowest = Mathf.Min(lowest, Me.GetHealth());
+                output += Swing();
+                // A second, with health read every frame: a fed body mends a hundredth of its
+                // health a second, which can heal a small hit through armour before the second is out.
+                for (float s = 0f; s < 1f - 1e-4f; s += TestWorld.Frame)
+                {
+                    output += TestWorld.Step(TestWorld.Frame);
+                    lowest = Mathf.Min(lowest, Me.GetHealth());
+                }
             }
 
             Assert.Contains("Wave 1 beaten! 1 perk pick each. The armory is open and restocked, with spoils in the chest. Wave 2 in 90s.", output);

@@ -182,6 +182,10 @@ namespace ValhallaGauntlet.Tests
         {
             Gauntlet.Built();
             Door gate = Gauntlet.Site.FindGate();
+            // No rolled curse on the wave: a gale or a yeet would carry the idle player from just
+            // before the gate back into the armory (the stand-in's plain physics has no walls to
+            // stop a body), out of the fight, and the run would end with the wave unbeaten.
+            Gauntlet.With(GauntletConfig.CurseChance, 0f, () =>
             Gauntlet.With(GauntletConfig.TwinBossChance, 0f, () => Gauntlet.With(GauntletConfig.FirstIntermission, 15f, () => Gauntlet.InRun(() =>
             {
                 TestWorld.Run("arena start 3");
@@ -204,7 +208,7 @@ namespace ValhallaGauntlet.Tests
                 Assert.Contains("[message] Wave 3 beaten!", fought);
                 Assert.Equal(total, Gauntlet.Run.Kills);
                 Assert.False(ArenaGate.IsLocked(gate));
-            })));
+            }))));
         }
 
         [Fact]

@@ -204,11 +204,20 @@ namespace ValhallaGauntlet.Tests
         private static Character Spawn(string prefab, Vector3 at) =>
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
 
-        /// <summary>Keeps each character at its place along the strip, frame by frame, for the given game time.</summary>
+        /// <summary>
+        /// Keeps each character at its place along the strip, frame by frame, for the given game time.
+        /// The wave's own monsters are cleared away as they come out, so nothing but the spikes can
+        /// reach the ones standing there.
+        /// </summary>
         private static void Hold((Character, float)[] standing, Transform strip, float seconds)
         {
             for (float t = 0f; t < seconds; t += TestWorld.Frame)
             {
+                foreach (Character monster in Character.GetAllCharacters()
+                    .Where(c => !c.IsPlayer() && GauntletSpawner.GetRunId(c) != 0 && standing.All(s => s.Item1 != c)).ToList())
+                {
+                    ZNetScene.instance.Destroy(monster.gameObject);
+                }
                 foreach ((Character who, float along) in standing)
                 {
                     who.transform.position = strip.position + strip.right * along;
