@@ -36,7 +36,12 @@ namespace ValhallaGauntlet.Tests
             TestWorld.Start();
             TestWorld.Run("arena build");
 
+            // The extra mead, which comes by chance, is made certain: tier 0 unlocks two of them.
+            float extraMead = GauntletConfig.ExtraMeadChance.Value;
+            GauntletConfig.ExtraMeadChance.Value = 1f;
             string start = TestWorld.Run("arena start");
+            GauntletConfig.ExtraMeadChance.Value = extraMead;
+            Assert.Contains(TableItems(), d => Name(d) == "MeadStaminaMinor" || Name(d) == "MeadTasty");
             Assert.Contains("Restocked 1 station(s) for wave 1: Club, ShieldWood, ArmorLeatherChest, ArmorLeatherLegs. " +
                             "First station: armor stand [ShieldWood, ArmorLeatherChest, ArmorLeatherLegs], wall [Club], floor [-].", start);
             Assert.Equal(new[] { "ArmorLeatherChest", "ArmorLeatherLegs", "ShieldWood" }, ArmorStandItems(0).OrderBy(n => n));

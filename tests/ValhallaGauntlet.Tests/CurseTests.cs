@@ -346,10 +346,11 @@ namespace ValhallaGauntlet.Tests
         public void DrunkSwervesTheWalk()
         {
             Wave("arena curse drunk");
-            Player player = PlayerAt(Inside);
+            Player player = Sturdy(PlayerAt(Inside));
             player.SetInput(Vector3.right);
             float swerve = 0f;
-            for (int i = 0; i < 30; i++)
+            // Three seconds, so the swerve's slow sine has swung away from zero whenever they start.
+            for (int i = 0; i < 90; i++)
             {
                 TestWorld.Step(TestWorld.Frame);
                 swerve = Mathf.Max(swerve, Vector3.Angle(player.m_moveDir, Vector3.right));
