@@ -59,7 +59,7 @@ namespace ValhallaGauntlet.Tests
 
             // The next round's restock: wave 2's gear with arrows for its bow, a new table, spoils.
             TestWorld.Run("arena skip");
-            StepUntil(() => GauntletRun.Instance.Phase != RunPhase.Intermission, 12f);
+            TestWorld.StepUntil(() => GauntletRun.Instance.Phase != RunPhase.Intermission, 12f);
             string round = TestWorld.Run("arena skip");
             Assert.Contains("[message] Wave 1 skipped. The armory is open and restocked, with spoils in the chest.", round);
             Assert.Contains("Restocked 1 station(s) for wave 2: CapeTrollHide, HelmetLeather, AxeStone, Bow, 40 ArrowWood.", round);
@@ -107,7 +107,7 @@ namespace ValhallaGauntlet.Tests
                     .First(m => m is Interactable && m.name.StartsWith(ValhallaGauntlet.Arena.ArenaProps.RuneStoneName));
                 Use(stone);
                 string wave = TestWorld.Run("arena skip");
-                wave += StepUntil(() => GauntletRun.Instance.Phase != RunPhase.Intermission, 12f);
+                wave += TestWorld.StepUntil(() => GauntletRun.Instance.Phase != RunPhase.Intermission, 12f);
                 Assert.Contains("Challenge accepted:", wave);
 
                 // The fighter is held in place and kept alive, and one monster is spared until the
@@ -462,13 +462,5 @@ namespace ValhallaGauntlet.Tests
                 $"{i.m_dropPrefab.name} x{i.m_stack} q{i.m_quality} d{i.m_durability} {(i.m_equipped ? "worn" : "")} " +
                 string.Join(";", i.m_customData.Select(p => p.Key + "=" + p.Value))))
             + " | " + string.Join(", ", Enum.GetValues<Skills.SkillType>().Select(s => player.GetSkills().GetSkillLevel(s)));
-
-        /// <summary>Steps frames until the condition holds (or the time is up); returns what was printed.</summary>
-        private static string StepUntil(Func<bool> condition, float seconds)
-        {
-            string printed = "";
-            for (float t = 0f; t < seconds && !condition(); t += TestWorld.Frame) printed += TestWorld.Step(TestWorld.Frame);
-            return printed;
-        }
     }
 }

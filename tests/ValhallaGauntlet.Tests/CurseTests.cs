@@ -7,7 +7,6 @@
 using System;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using ValhallaGauntlet.Arena;
 using ValhallaGauntlet.Bots;
 using ValhallaGauntlet.Run;
@@ -70,21 +69,6 @@ namespace ValhallaGauntlet.Tests
 
         /// <summary>The run's bot.</summary>
         private static Character Bot() => Character.GetAllCharacters().First(GauntletBot.IsBot);
-
-        /// <summary>Every text on screen, one a line, as the start program's /screen shows them.</summary>
-        private static string Screen() => string.Join("\n", Object.FindObjectsByType<Text>(FindObjectsSortMode.None)
-            .Where(t => t.enabled && t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text));
-
-        /// <summary>Steps frames until the condition holds or the time is up; returns what was printed.</summary>
-        private static string StepUntil(Func<bool> done, float seconds)
-        {
-            string printed = "";
-            for (float t = 0f; t < seconds && !done(); t += TestWorld.Frame)
-            {
-                printed += TestWorld.Step(TestWorld.Frame);
-            }
-            return printed;
-        }
 
         /// <summary>A plain hit by the attacker, pushing along +x.</summary>
         private static HitData Hit(Character attacker, float damage, float push = 0f)
@@ -363,7 +347,7 @@ namespace ValhallaGauntlet.Tests
         {
             Wave("arena curse hiccups");
             Player player = PlayerAt(Inside);
-            string printed = StepUntil(() => player.m_body.linearVelocity.y > 2f, 7.5f);
+            string printed = TestWorld.StepUntil(() => player.m_body.linearVelocity.y > 2f, 7.5f);
             Assert.Contains("[message] *hic*", printed);
             Assert.True(player.m_body.linearVelocity.y > 2f);
         }
@@ -379,7 +363,7 @@ namespace ValhallaGauntlet.Tests
             player.GetInventory().AddItem(club);
             player.EquipItem(club);
 
-            string printed = StepUntil(() => player.GetRightItem() == null, 12.5f);
+            string printed = TestWorld.StepUntil(() => player.GetRightItem() == null, 12.5f);
             Assert.Contains("[message] Butterfingers! You dropped your " + Localization.instance.Localize(club.m_shared.m_name) + ".", printed);
             Assert.Empty(player.GetInventory().GetAllItems());
             Assert.Contains(ItemDrop.s_instances, drop => drop.m_itemData.m_shared.m_name == club.m_shared.m_name);
@@ -390,10 +374,10 @@ namespace ValhallaGauntlet.Tests
         {
             Wave("arena curse lava");
             Player player = Sturdy(PlayerAt(Inside));
-            StepUntil(() => CurseEffects.LocalLava == CurseEffects.LavaState.Warning, 25f);
-            Assert.Contains("The floor is getting hot...", Screen());
-            StepUntil(() => CurseEffects.LocalLava == CurseEffects.LavaState.Lava, 4f);
-            Assert.Contains("THE FLOOR IS LAVA! JUMP!", Screen());
+            TestWorld.StepUntil(() => CurseEffects.LocalLava == CurseEffects.LavaState.Warning, 25f);
+            Assert.Contains("The floor is getting hot...", TestWorld.Screen());
+            TestWorld.StepUntil(() => CurseEffects.LocalLava == CurseEffects.LavaState.Lava, 4f);
+            Assert.Contains("THE FLOOR IS LAVA! JUMP!", TestWorld.Screen());
 
             float health = player.GetHealth();
             Character[] monsters = Monsters().Where(m => m.IsOnGround()).ToArray();
@@ -461,7 +445,7 @@ namespace ValhallaGauntlet.Tests
             (bait == player ? bot : player).transform.position = monster.transform.position + Vector3.right;
             bait.transform.position = Inside;
             TestWorld.Step(1f);
-            Assert.Contains(bait == player ? "YOU smell delicious" : "Astrid (bot) smells delicious", Screen());
+            Assert.Contains(bait == player ? "YOU smell delicious" : "Astrid (bot) smells delicious", TestWorld.Screen());
             Assert.All(Monsters().Append(monster), m => Assert.Equal(bait, ((MonsterAI)m.GetBaseAI()).m_targetCreature));
         }
 
@@ -476,7 +460,7 @@ namespace ValhallaGauntlet.Tests
                 Wave("arena bots 1", "arena curse chairs");
                 Player player = Sturdy(PlayerAt(Inside));
                 Character bot = Bot();
-                string printed = StepUntil(() => false, 8f);
+                string printed = TestWorld.StepUntil(() => false, 8f);
                 Assert.Contains("[message] Musical chairs in ", printed);
                 PlayerAt(Inside);
                 // The bot, which would come to the player's side to fight, is held well away until
@@ -516,7 +500,7 @@ namespace ValhallaGauntlet.Tests
         {
             string printed = Wave("arena bots 1", "arena chain");
             Assert.Contains("Wave 1: Meadows. HARPOONED!", printed);
-            Assert.Contains("HARPOONED to Astrid (bot)", Screen());
+            Assert.Contains("HARPOONED to Astrid (bot)", TestWorld.Screen());
             Player player = Sturdy(PlayerAt(Inside));
             Character bot = Bot();
             bot.transform.position = Inside + Vector3.right * 14f;
@@ -551,7 +535,7 @@ namespace ValhallaGauntlet.Tests
             Character monster = Monsters().First();
             monster.transform.position = player.transform.position + new Vector3(2f, 0f, 1f);
             player.SetInput(Vector3.forward, true);
-            string printed = StepUntil(monster.IsStaggering, 2f);
+            string printed = TestWorld.StepUntil(monster.IsStaggering, 2f);
             Assert.Contains("[message] CLOTHESLINE! Stranger and Astrid (bot) knocked down ", printed);
         }
     }

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
-using UnityEngine.UI;
 using ValhallaGauntlet.Armory;
 using ValhallaGauntlet.Bots;
 using ValhallaGauntlet.Run;
@@ -122,10 +121,6 @@ namespace ValhallaGauntlet.Tests
             return hit;
         }
 
-        /// <summary>Every text on screen, one a line.</summary>
-        private static string Screen() => string.Join("\n", Object.FindObjectsByType<Text>(FindObjectsSortMode.None)
-            .Where(t => t.enabled && t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text));
-
         private static bool Ringed() => Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None)
             .Any(l => l && l.gameObject.name == "Explosive monster warning");
 
@@ -224,18 +219,18 @@ namespace ValhallaGauntlet.Tests
             Me.Damage(Hit(10000f, Monsters()[0]));
             TestWorld.Step(2f);
 
-            Assert.Contains("Fallen fighter — Gallery seat — back at the next break\n1: Seat   2: Free camera   3 / Tab: Follow next teammate", Screen());
+            Assert.Contains("Fallen fighter — Gallery seat — back at the next break\n1: Seat   2: Free camera   3 / Tab: Follow next teammate", TestWorld.Screen());
             Vector3 seat = GameCamera.instance.transform.position;
             ZInput.PressKey(KeyCode.Alpha2);
             TestWorld.Step(0.1f);
-            Assert.Contains("Fallen fighter — Free camera", Screen());
+            Assert.Contains("Fallen fighter — Free camera", TestWorld.Screen());
             ZInput.PressKey(KeyCode.Alpha3);
             TestWorld.Step(0.1f);
-            Assert.Contains("Fallen fighter — Following Astrid (bot)", Screen());
+            Assert.Contains("Fallen fighter — Following Astrid (bot)", TestWorld.Screen());
             Assert.True(Vector3.Distance(GameCamera.instance.transform.position, Bots()[0].GetCenterPoint()) < 8f);
             ZInput.PressKey(KeyCode.Alpha1);
             TestWorld.Step(0.1f);
-            Assert.Contains("Fallen fighter — Gallery seat", Screen());
+            Assert.Contains("Fallen fighter — Gallery seat", TestWorld.Screen());
             Assert.Equal(seat, GameCamera.instance.transform.position);
 
             // Past the game's own respawn delay the fallen still watches; the break brings them back.
@@ -244,7 +239,7 @@ namespace ValhallaGauntlet.Tests
             string output = TestWorld.Run("arena skip") + TestWorld.Step(2f);
             Assert.False(Me.IsDead());
             Assert.Contains("Back in the armory. Gear up! Your tombstone is where you fell.", output);
-            Assert.DoesNotContain("Fallen fighter", Screen());
+            Assert.DoesNotContain("Fallen fighter", TestWorld.Screen());
         }
 
         [Fact]
@@ -267,7 +262,7 @@ namespace ValhallaGauntlet.Tests
             Assert.Contains("\n  Stranger: " + kills + " kills, ", output);
             Assert.Contains(" damage, 1 death(s)\n", output);
             Assert.True(kills > 0);
-            string screen = Screen();
+            string screen = TestWorld.Screen();
             Assert.Contains("The Gauntlet", screen);
             Assert.Matches(@"Waves beaten 1   ·   Kills \d+   ·   Time 0:\d\d", screen);
             Assert.Contains("A new best for this arena: wave 1!", screen);
@@ -278,9 +273,9 @@ namespace ValhallaGauntlet.Tests
             Assert.Equal("Stranger", table.GetString(byKey));
 
             Assert.Contains("Score hidden.", TestWorld.Run("arena score"));
-            Assert.DoesNotContain("The Gauntlet", Screen());
+            Assert.DoesNotContain("The Gauntlet", TestWorld.Screen());
             Assert.Contains("New best for this arena: wave 1!", TestWorld.Run("arena score"));
-            Assert.Contains("The Gauntlet", Screen());
+            Assert.Contains("The Gauntlet", TestWorld.Screen());
         }
 
         // The run's kill count from the board's first line.

@@ -6,7 +6,6 @@
  */
 using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using ValhallaGauntlet.Arena;
 using ValhallaGauntlet.Run;
 using Xunit;
@@ -16,10 +15,6 @@ namespace ValhallaGauntlet.Tests
     public class HudTests
     {
         /// <summary>Every text on screen now, one a line, as the start program's /screen prints them.</summary>
-        private static string Screen() => string.Join("\n", UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None)
-            .Where(t => t.enabled && t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text))
-            .Select(t => t.text));
-
         [Fact]
         public void TheBannerShowsTheRestTheFightThePauseAndGoesWithTheRun()
         {
@@ -31,7 +26,7 @@ namespace ValhallaGauntlet.Tests
             {
                 TestWorld.Run("arena start 2 hard");
                 TestWorld.Step(0.5f);
-                string rest = Screen();
+                string rest = TestWorld.Screen();
                 Assert.Contains("Wave 2  ·  Meadows  ·  Hard", rest);
                 Assert.Contains("Gear up! The wave starts in 1:30   ·   Ready 0 of 1", rest);
                 Assert.Contains("Next wave HARPOONED   ·   CURSED: Delicious", rest);
@@ -41,7 +36,7 @@ namespace ValhallaGauntlet.Tests
 
                 Gauntlet.StartWave();
                 TestWorld.Step(1f);
-                string fight = Screen();
+                string fight = TestWorld.Screen();
                 int total = Gauntlet.Run.CurrentPlan.Orders.Count;
                 Assert.Matches(@"Monsters left \d+ of " + total + @"   ·   More in 0:\d\d   ·   Kills 0", fight);
                 Assert.Matches(@"HARPOONED to Astrid \(bot\)   ·   CURSED: Delicious   ·   (YOU smell|Astrid \(bot\) smells) delicious", fight);
@@ -49,17 +44,17 @@ namespace ValhallaGauntlet.Tests
 
                 Gauntlet.StandAt(new Vector3(0f, 0f, 400f));
                 TestWorld.Step(1.5f);
-                string paused = Screen();
+                string paused = TestWorld.Screen();
                 Assert.Contains("Paused: waiting for the host to come back", paused);
                 Assert.Contains("1 of 2 fighters standing", paused);
 
                 Gauntlet.StandAt(Vector3.zero);
                 TestWorld.Run("arena skip");
-                Assert.Contains("Wave 3  ·  Meadows  ·  Boss  ·  Hard", Screen());
+                Assert.Contains("Wave 3  ·  Meadows  ·  Boss  ·  Hard", TestWorld.Screen());
             }));
             TestWorld.Run("arena bots 0");
             TestWorld.Step(0.5f);
-            Assert.DoesNotContain("Wave 2", Screen());
+            Assert.DoesNotContain("Wave 2", TestWorld.Screen());
         }
 
         [Fact]
@@ -75,14 +70,14 @@ namespace ValhallaGauntlet.Tests
                 for (int i = 0; i < 120 && !seen.Contains("JUMP"); i++)
                 {
                     TestWorld.Step(0.25f);
-                    seen += Screen();
+                    seen += TestWorld.Screen();
                 }
 
                 Assert.Contains("The floor is getting hot...", seen);
                 Assert.Contains("THE FLOOR IS LAVA! JUMP!", seen);
             }));
             TestWorld.Step(0.1f);
-            Assert.DoesNotContain("LAVA", Screen());
+            Assert.DoesNotContain("LAVA", TestWorld.Screen());
         }
 
         [Fact]
@@ -97,7 +92,7 @@ namespace ValhallaGauntlet.Tests
                 Gauntlet.WinWave();
             });
             TestWorld.Step(0.1f);
-            string board = Screen();
+            string board = TestWorld.Screen();
             Assert.Contains("The Gauntlet\nThe gauntlet is over. You reached wave 2 with", board);
             Assert.Matches(@"Waves beaten 1   ·   Kills \d+   ·   Time 0:\d\d", board);
             Assert.Contains("A new best for this arena: wave 1!", board);
@@ -106,19 +101,19 @@ namespace ValhallaGauntlet.Tests
 
             ZInput.PressKey(KeyCode.Escape);
             TestWorld.Step(0.1f);
-            Assert.DoesNotContain("The Gauntlet", Screen());
+            Assert.DoesNotContain("The Gauntlet", TestWorld.Screen());
             ZInput.PressKey(KeyCode.Escape);
             TestWorld.Step(0.1f);
-            Assert.Contains("The Gauntlet", Screen());
+            Assert.Contains("The Gauntlet", TestWorld.Screen());
 
             Assert.Contains("Score hidden.", TestWorld.Run("arena score"));
-            Assert.DoesNotContain("The Gauntlet", Screen());
+            Assert.DoesNotContain("The Gauntlet", TestWorld.Screen());
             Assert.Contains("Waves beaten: 1.", TestWorld.Run("arena score"));
-            Assert.Contains("The Gauntlet", Screen());
+            Assert.Contains("The Gauntlet", TestWorld.Screen());
             TestWorld.Step(29.5f);
-            Assert.Contains("The Gauntlet", Screen());
+            Assert.Contains("The Gauntlet", TestWorld.Screen());
             TestWorld.Step(0.6f);
-            Assert.DoesNotContain("The Gauntlet", Screen());
+            Assert.DoesNotContain("The Gauntlet", TestWorld.Screen());
         }
 
         /// <summary>The effects spawned and horns sounding now, by name.</summary>

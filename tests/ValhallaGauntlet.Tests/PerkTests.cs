@@ -60,9 +60,9 @@ namespace ValhallaGauntlet.Tests
 
             Assert.True(PerkPanel.IsOpen);
             Assert.True(GUIManager.IsInputBlocked);
-            Assert.Contains("Choose a perk", Screen());
-            Assert.Contains("2 perk picks to spend. Perks last the rest of the run.", Screen());
-            Assert.Contains(GauntletPerks.Title((Perk)GauntletHud.Current.PerkOffer[2], 1), Screen());
+            Assert.Contains("Choose a perk", TestWorld.Screen());
+            Assert.Contains("2 perk picks to spend. Perks last the rest of the run.", TestWorld.Screen());
+            Assert.Contains(GauntletPerks.Title((Perk)GauntletHud.Current.PerkOffer[2], 1), TestWorld.Screen());
             Assert.Equal(3, TakeButtons().Length);
 
             TakeButtons()[0].onClick.Invoke();
@@ -72,14 +72,14 @@ namespace ValhallaGauntlet.Tests
             Assert.Equal(1, GauntletHud.Current.PerkSteps.Sum());
             Assert.NotEqual(firstOffer, GauntletHud.Current.PerkOfferId);
             Assert.True(PerkPanel.IsOpen);
-            Assert.Contains("1 perk pick to spend. Perks last the rest of the run.", Screen());
+            Assert.Contains("1 perk pick to spend. Perks last the rest of the run.", TestWorld.Screen());
 
             Press(KeyCode.Escape);
 
             Assert.False(PerkPanel.IsOpen);
             Assert.False(Menu.IsVisible());
             Assert.False(GUIManager.IsInputBlocked);
-            Assert.DoesNotContain("Choose a perk", Screen());
+            Assert.DoesNotContain("Choose a perk", TestWorld.Screen());
 
             // The last pick taken, the panel closes itself, and the key then says why it won't open.
             Press(KeyCode.P);
@@ -258,7 +258,7 @@ namespace ValhallaGauntlet.Tests
 
             // Mending 3 heals 3 a second.
             Me.SetHealth(50f);
-            StepUntil(() => Me.GetHealth() > 50f, 1.2f);
+            TestWorld.StepUntil(() => Me.GetHealth() > 50f, 1.2f);
             Assert.Equal(53f, Me.GetHealth(), 3);
 
             // Valkyrie Wings 1: one more jump in the air, for Featherweight's cheaper stamina.
@@ -284,7 +284,7 @@ namespace ValhallaGauntlet.Tests
             Assert.True(wolf.IsTamed());
             Assert.NotEqual(0, GauntletRun.AllyOf(wolf));
             Assert.False(BaseAI.IsEnemy(wolf, Me));
-            StepUntil(() =>
+            TestWorld.StepUntil(() =>
             {
                 KillTheWave();
                 return Vector3.Distance(wolf.transform.position, Me.transform.position) < 3.5f;
@@ -580,18 +580,7 @@ namespace ValhallaGauntlet.Tests
             return TestWorld.Step(TestWorld.Frame);
         }
 
-        private static void StepUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; !done() && t < seconds; t += TestWorld.Frame)
-            {
-                TestWorld.Step(TestWorld.Frame);
-            }
-        }
-
         private static Button[] TakeButtons() => Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
             .Where(b => b.GetComponentsInChildren<Text>().Any(t => t.text == "Take it")).ToArray();
-
-        private static string Screen() => string.Join("\n", Object.FindObjectsByType<Text>(FindObjectsSortMode.None)
-            .Where(t => t.enabled && t.gameObject.activeInHierarchy).Select(t => t.text));
     }
 }

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The world, the plugin and the console are process-wide, so tests run one at a time.
@@ -85,6 +86,22 @@ namespace ValhallaGauntlet.Tests
             }, out string printed);
             return printed;
         }
+
+        /// <summary>Steps frames until the condition holds or the time is up; returns what was printed.</summary>
+        public static string StepUntil(Func<bool> done, float seconds)
+        {
+            string printed = "";
+            for (float t = 0f; t < seconds && !done(); t += Frame)
+            {
+                printed += Step(Frame);
+            }
+
+            return printed;
+        }
+
+        /// <summary>Every text on screen, one a line, as the start program's /screen shows them.</summary>
+        public static string Screen() => string.Join("\n", UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None)
+            .Where(t => t.enabled && t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text));
 
         /// <summary>Runs a call with standard output caught; nested calls share one capture.</summary>
         public static T Capture<T>(Func<T> call, out string printed)
