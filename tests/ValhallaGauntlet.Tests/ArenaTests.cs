@@ -97,7 +97,7 @@ namespace ValhallaGauntlet.Tests
             TestWorld.Run("arena build");
 
             Assert.Contains("Removed 437 arena pieces. The ground stays levelled and paved.", TestWorld.Run("arena clear"));
-            Assert.Empty(ArenaBuilder.Within(Vector3.zero, 150f).Where(ArenaPieces.IsArena));
+            Assert.DoesNotContain(ArenaBuilder.Within(Vector3.zero, 150f), ArenaPieces.IsArena);
             Heightmap ground = Heightmap.FindHeightmap(Vector3.zero);
             Assert.Equal(32f, ground.GetHeight(10f, 10f), 3);
             Assert.True(ground.GetAndCreateTerrainCompiler().GetPaint(new Vector3(10f, 0f, 10f), out var paint));
