@@ -66,19 +66,6 @@ namespace UnityEngine
             EngineLoop.Advance(co);
             return co;
         }
-        /// <summary>Stops a coroutine started by this behaviour.</summary>
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.owner == this) routine.done = true;
-        }
-        /// <summary>Stops every coroutine this behaviour runs.</summary>
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine co in EngineLoop.coroutines)
-            {
-                if (co.owner == this) co.done = true;
-            }
-        }
     }
 
     /// <summary>Base of things a coroutine can yield.</summary>

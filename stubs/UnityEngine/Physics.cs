@@ -404,7 +404,6 @@ namespace UnityEngine
         /// <summary>The layer index of a name, or -1.</summary>
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(layerNames, layerName);
         /// <summary>The name of a layer index ("" when unnamed).</summary>
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? layerNames[layer] : "";
         /// <summary>The mask of the named layers (unknown names add nothing).</summary>
         public static int GetMask(params string[] layerNames)
         {

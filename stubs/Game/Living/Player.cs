@@ -25,7 +25,6 @@ public partial class Player : Humanoid
     public float m_staminaRegen = 6f;
     public float m_staminaRegenDelay = 1f;
     public float m_runStaminaDrain = 10f;
-    public float m_dodgeStaminaUsage = 10f;
     public float m_maxCarryWeight = 300f;
     public float m_autoPickupRange = 2f;
     /// <summary>Data mods keep on the player; it is saved with the player's profile.</summary>
@@ -48,7 +47,7 @@ public partial class Player : Humanoid
     private readonly Dictionary<ItemDrop.ItemData, float> m_foodTime = new Dictionary<ItemDrop.ItemData, float>();
     // Stand-in input: what the player's hands do; the one-shot presses are used up by the next frame.
     private Vector3 m_inputMove;
-    private bool m_inputRun, m_inputBlock, m_inputJump, m_inputDodge, m_inputAttack;
+    private bool m_inputRun, m_inputBlock, m_inputJump;
 
     protected override void OnAwake()
     {
@@ -107,10 +106,8 @@ public partial class Player : Humanoid
         m_inputBlock = block;
     }
 
-    /// <summary>Stand-in input: a press of jump, dodge or attack, used in the next frame.</summary>
+    /// <summary>Stand-in input: a press of jump, used in the next frame.</summary>
     public void PressJump() => m_inputJump = true;
-    public void PressDodge() => m_inputDodge = true;
-    public void PressAttack() => m_inputAttack = true;
 
     protected override void UpdateLiving(float dt)
     {
@@ -118,8 +115,8 @@ public partial class Player : Humanoid
         UpdateTeleport(dt);
         if (this == m_localPlayer)
         {
-            SetControls(m_inputMove, m_inputAttack, m_inputBlock, m_inputJump, m_inputDodge, m_inputRun);
-            m_inputAttack = m_inputJump = m_inputDodge = false;
+            SetControls(m_inputMove, m_inputBlock, m_inputJump, m_inputRun);
+            m_inputJump = false;
         }
         UpdateFood(dt);
         UpdateStamina(dt);
@@ -128,9 +125,9 @@ public partial class Player : Humanoid
         AutoPickup(dt);
     }
 
-    /// <summary>What the controls ask for this frame: walking, running, blocking, jumping, dodging, attacking.</summary>
+    /// <summary>What the controls ask for this frame: walking, running, blocking, jumping.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetControls(Vector3 movedir, bool attack, bool block, bool jump, bool dodge, bool run)
+    public void SetControls(Vector3 movedir, bool block, bool jump, bool run)
     {
         if (IsTeleporting() || IsAttached()) movedir = Vector3.zero;
         movedir.y = 0f;
@@ -139,17 +136,6 @@ public partial class Player : Humanoid
         m_run = run && movedir.sqrMagnitude > 0.01f && HaveStamina();
         m_blocking = block;
         if (jump) Jump();
-        if (dodge) Dodge(movedir);
-        if (attack) StartAttack(null, false);
-    }
-
-    // A quick roll along dir (backwards without one); hits that can be dodged miss meanwhile.
-    private void Dodge(Vector3 dir)
-    {
-        if (!IsOnGround() || InAttack() || InDodge() || !HaveStamina(m_dodgeStaminaUsage)) return;
-        UseStamina(m_dodgeStaminaUsage);
-        m_dodgeTimer = 0.6f;
-        m_currentVel = (dir.sqrMagnitude > 0.01f ? dir.normalized : -transform.forward) * 6f;
     }
 
     // ---- pools --------------------------------------------------------------------------------

@@ -159,8 +159,6 @@ public partial class MusicMan : MonoBehaviour
     public partial class NamedMusic
     {
         public string m_name = "";
-        public AudioClip[] m_clips = new AudioClip[0];
-        public float m_volume = 1f;
     }
 
     public static MusicMan instance;

@@ -57,9 +57,6 @@ public partial class Chat : MonoBehaviour
 
     /// <summary>Whether the chat's input field has the keyboard; the host never types into it.</summary>
     public bool HasFocus() => false;
-
-    /// <summary>A line in the chat.</summary>
-    public void AddString(string user, string text) => System.Console.Out.WriteLine($"[chat] {user}: {text}");
 }
 
 /// <summary>Messages shown over the game.</summary>

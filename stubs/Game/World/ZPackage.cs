@@ -38,7 +38,6 @@ public partial class ZPackage
     public void Write(byte data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
     public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
-    public void Write(Quaternion q) { Write(q.x); Write(q.y); Write(q.z); Write(q.w); }
     public void Write(ZDOID id) { Write(id.UserID); Write(id.ID); }
 
     /// <summary>A length, then the bytes.</summary>
@@ -60,7 +59,6 @@ public partial class ZPackage
     public byte ReadByte() => m_reader.ReadByte();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
     public byte[] ReadByteArray() => m_reader.ReadBytes(ReadInt());
 
@@ -74,6 +72,5 @@ public partial class ZPackage
     public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
     public int Size() => (int)m_stream.Length;
 }
