@@ -64,6 +64,14 @@ internal sealed partial class RpcTable
     // Registering a name again replaces its handler, as a new world's registrations must.
     public void Add(string name, Action<long, object[]> handler) => m_functions[name.GetStableHashCode()] = handler;
 
+    // Typed handlers, as both registries take them, unpacked from the call's arguments.
+    public void Add(string name, Action<long> f) => Add(name, (s, a) => f(s));
+    public void Add<T>(string name, Action<long, T> f) => Add(name, (s, a) => f(s, (T)a[0]));
+    public void Add<T, U>(string name, Action<long, T, U> f) => Add(name, (s, a) => f(s, (T)a[0], (U)a[1]));
+    public void Add<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
+    public void Add<T, U, V, B>(string name, Action<long, T, U, V, B> f) =>
+        Add(name, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2], (B)a[3]));
+
     /// <summary>Runs the handler for name, if any. Each receiver gets its own fresh copy of a package,
     /// at position 0, as if it had come over the wire.</summary>
     public bool Invoke(long sender, string name, object[] args)
@@ -98,13 +106,11 @@ public partial class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, Action<long> f) => m_functions.Add(name, (s, a) => f(s));
-    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, (s, a) => f(s, (T)a[0]));
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name, (s, a) => f(s, (T)a[0], (U)a[1]));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        m_functions.Add(name, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) =>
-        m_functions.Add(name, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2], (B)a[3]));
+    public void Register(string name, Action<long> f) => m_functions.Add(name, f);
+    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, f);
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name, f);
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions.Add(name, f);
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions.Add(name, f);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);

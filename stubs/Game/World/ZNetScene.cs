@@ -129,13 +129,11 @@ public partial class ZNetView : MonoBehaviour
     /// <summary>Destroys the object and its ZDO.</summary>
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
-    public void Register(string name, Action<long> f) => m_functions.Add(name, (s, a) => f(s));
-    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, (s, a) => f(s, (T)a[0]));
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name, (s, a) => f(s, (T)a[0], (U)a[1]));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        m_functions.Add(name, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) =>
-        m_functions.Add(name, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2], (B)a[3]));
+    public void Register(string name, Action<long> f) => m_functions.Add(name, f);
+    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name, f);
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name, f);
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions.Add(name, f);
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions.Add(name, f);
 
     /// <summary>Calls the object's owner; an object with no owner runs the call here.</summary>
     public void InvokeRPC(string method, params object[] parameters)
