@@ -48,7 +48,7 @@ internal static class ArenaBuilder
     private const float MaxLevelDelta = 8f;
 
     /// <summary>
-    /// Horizontal radius, in metres, that FindTable, Clear and Rebuild scan for arena pieces; a
+    /// Horizontal radius, in metres, that FindTable and Clear scan for arena pieces; a
     /// table farther than this from the player is not found, so Build will allow a second arena
     /// there.
     /// </summary>
@@ -195,8 +195,11 @@ internal static class ArenaBuilder
             Print(problem); return;
         }
 
-        // Old pieces are found around the stored centre, not around the player.
-        List<ZNetView> old = Within(center, SearchRadius).Where(ArenaPieces.IsArena).ToList();
+        // Old pieces are found around the stored centre, not around the player, and only as far
+        // as this arena reaches as built or as it will be, so a neighbouring arena's pieces stay.
+        float reach = Mathf.Max(radius, new ArenaLayout(site.GetInt(ArenaPieces.SegmentsKey),
+            site.GetInt(ArenaPieces.RowsKey), site.GetInt(ArenaPieces.StationsKey)).Footprint + 2f);
+        List<ZNetView> old = Within(center, reach).Where(ArenaPieces.IsArena).ToList();
         foreach (ZNetView nview in old)
         {
             nview.ClaimOwnership();
@@ -227,7 +230,7 @@ internal static class ArenaBuilder
         Player player = Player.m_localPlayer;
         if (!player) { Print("Load a world first."); return; }
 
-        ZNetView existing = FindTable(player.transform.position, out int pieces);
+        ZNetView existing = FindTable(player.transform.position, out int _);
         if (!existing)
         {
             Print($"No arena within {SearchRadius:0} m. Stand where you want its centre, face where the " +
@@ -239,6 +242,8 @@ internal static class ArenaBuilder
         ArenaLayout layout = new ArenaLayout(site.GetInt(ArenaPieces.SegmentsKey),
             site.GetInt(ArenaPieces.RowsKey), site.GetInt(ArenaPieces.StationsKey));
         float away = Vector3.Distance(player.transform.position, center);
+        // Counted within the arena's own reach, so a neighbouring arena's pieces aren't counted too.
+        int pieces = Within(center, layout.Footprint + 2f).Count(ArenaPieces.IsArena);
         // Each wall row is 2 m, so the wall height is twice the row count.
         Print($"Arena centre {center.x:0}, {center.z:0} (floor {center.y:0.0} m), {away:0} m from you. " +
               $"{2f * layout.Apothem:0} m across, walls {2 * layout.Rows} m high, {layout.Stations} gear stations, " +

@@ -3,8 +3,9 @@
  * that the caller is the host or an admin, picks a spot four metres ahead on the ground, and
  * refuses spots near a known arena. It then removes every earlier outer portal through RemoveAll,
  * instantiates a wooden portal, marks its ZDO, gives it the shared tag and hardens it. RemoveAll
- * scans every ZDO of the wooden-portal prefab, loaded or not. The two patches give both gauntlet
- * portals their own hover text and stop anyone renaming them.
+ * scans every ZDO of the wooden-portal prefab, loaded or not; on a client, which holds only the
+ * ZDOs near it, the host is asked to do the same. The two patches give both gauntlet portals their
+ * own hover text and stop anyone renaming them.
  */
 using System.Collections.Generic;
 using HarmonyLib;
@@ -27,6 +28,9 @@ namespace ValhallaGauntlet.Arena
 
         /// <summary>How far ahead of the host it goes.</summary>
         private const float Ahead = 4f;
+
+        /// <summary>A client admin's ask to the host to remove every outer portal but the one named.</summary>
+        private const string RemoveRpc = "ValhallaGauntlet_RemovePortals";
 
         public static string Place()
         {
@@ -67,6 +71,9 @@ namespace ValhallaGauntlet.Arena
             zdo.Set(ArenaPieces.OuterPortalKey, 1);
             ArenaPieces.SetPortalTag(zdo);
             ArenaPieces.Harden(piece);
+            // A client only holds the ZDOs near him, so the host removes the old portals he can't
+            // see, all but this new one.
+            if (!ZNet.instance.IsServer()) ArenaProps.ToHost(RemoveRpc, zdo.m_uid);
 
             string moved = replaced > 0 ? " The old one is gone." : "";
             Jotunn.Logger.LogInfo($"Put up the gauntlet's portal at {at}.{moved}");
@@ -81,12 +88,29 @@ namespace ValhallaGauntlet.Arena
             if (!Player.m_localPlayer || !ZNetScene.instance) return "Load a world first.";
             if (!ZNet.instance.IsServer() && !SynchronizationManager.Instance.PlayerIsAdmin)
                 return "Only the host or an admin can take down the gauntlet's portal.";
+            if (!ZNet.instance.IsServer())
+            {
+                // A client only holds the ZDOs near him; the host takes down the portal wherever it is.
+                ArenaProps.ToHost(RemoveRpc, ZDOID.None);
+                return "Asked the host to take down the gauntlet's portal. The armory's own stays.";
+            }
             return RemoveAll() > 0 ? "Took down the gauntlet's portal. The armory's own stays." :
                 "There's no gauntlet portal outside the arena.";
         }
 
-        /// <summary>Looks through every wooden portal in the world, loaded or not, and removes the tagged ones.</summary>
-        private static int RemoveAll()
+        /// <summary>
+        /// Every peer registers the ask; only the host, which holds every ZDO, acts on it.
+        /// </summary>
+        public static void RegisterRpc()
+        {
+            ZRoutedRpc.instance.Register<ZDOID>(RemoveRpc, (long sender, ZDOID keep) =>
+            {
+                if (ZNet.instance && ZNet.instance.IsServer()) RemoveAll(keep);
+            });
+        }
+
+        /// <summary>Looks through every wooden portal in the world, loaded or not, and removes the tagged ones but <c>keep</c>.</summary>
+        private static int RemoveAll(ZDOID keep = default)
         {
             // Collected first, then removed.
             List<ZDO> zdos = new List<ZDO>();
@@ -99,8 +123,8 @@ namespace ValhallaGauntlet.Arena
             // The HashSet makes a ZDO listed twice be destroyed and counted only once.
             foreach (ZDO zdo in new HashSet<ZDO>(zdos))
             {
-                // Other wooden portals, and ZDOs that are no longer valid, are skipped.
-                if (!zdo.IsValid() || zdo.GetInt(ArenaPieces.OuterPortalKey, 0) != 1) continue;
+                // Other wooden portals, the one to keep, and ZDOs that are no longer valid, are skipped.
+                if (!zdo.IsValid() || zdo.GetInt(ArenaPieces.OuterPortalKey, 0) != 1 || zdo.m_uid == keep) continue;
                 ZNetView nview = ZNetScene.instance.FindInstance(zdo);
                 if (nview)
                 {

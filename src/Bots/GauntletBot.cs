@@ -159,6 +159,9 @@ internal class GauntletBot : MonoBehaviour
 
     private void Rest(ZDO zdo)
     {
+        // The fight's target and alert go too, or the bot would keep chasing instead of going home.
+        ai.SetTarget(null);
+        ai.SetAlerted(false);
         ai.SetFollowTarget(null);
         // If no home was ever stored, the current position is used, so the bot stays where it
         // stands.

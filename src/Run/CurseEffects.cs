@@ -199,14 +199,24 @@ namespace ValhallaGauntlet.Run
         public static LavaState LocalLava { get; private set; }
 
         /// <summary>
-        /// Clears the run state; the weather-warning log, the terrain layer and the site retry time
-        /// are kept.
+        /// Clears the run state, undoing the weather and wind this class forced; the
+        /// weather-warning log, the terrain layer and the site retry time are kept.
         /// </summary>
         public static void Reset()
         {
             if (mirror)
             {
                 mirror.enabled = false;
+            }
+            // Once the flags below are cleared nothing would undo what they stand for.
+            EnvMan env = EnvMan.instance;
+            if (env && forcedWeather != null && env.m_forceEnv == forcedWeather)
+            {
+                env.SetForceEnvironment("");
+            }
+            if (env && windForced)
+            {
+                env.ResetDebugWind();
             }
             active.Clear();
             bait = ZDOID.None;

@@ -50,6 +50,9 @@ internal static class GauntletPlayers
     /// <summary>The same, for a distant teleport.</summary>
     private const float StuckDistantSeconds = 20f;
 
+    /// <summary>How far past an arena's edge, in metres, a teleport's destination still counts as into the arena.</summary>
+    private const float ArenaTeleportMargin = 10f;
+
     /// <summary>Every player in the game, listed fresh: the host first, by its character or else by its
     ///     profile (a dedicated server has none), then every ready peer with its name, position and whether
     ///     its character is alive.</summary>
@@ -230,7 +233,7 @@ internal static class GauntletPlayers
             var destination = __instance.m_teleportTargetPos;
             // Only destinations that KnownArenas.Near accepts are released; other teleports keep
             // the game's normal waiting.
-            if (!KnownArenas.Near(destination, StuckTeleportSeconds))
+            if (!KnownArenas.Near(destination, ArenaTeleportMargin))
                 return;
             // The zone must be loaded and have a floor, so the player is released onto ground
             // rather than into empty space.

@@ -3051,7 +3051,7 @@ namespace ValhallaGauntlet.Run
         {
             var peers = new List<long>();
             if (!ZNet.instance) return peers;
-            float nearby = (site != null ? site.Radius : 0) + RecentDeathSeconds;
+            float nearby = (site != null ? site.Radius : 0) + JoinMargin;
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
             {
                 if (!peer.IsReady()) continue;

@@ -314,6 +314,8 @@ namespace ValhallaGauntlet.Run
             LineRenderer line = MakeLine("GauntletRing", color, 0.12f);
             if (!line || !instance)
             {
+                // Without a runner the ring can't spread, so its line goes rather than stay behind.
+                if (line) Destroy(line.gameObject);
                 return;
             }
             line.loop = true;

@@ -90,6 +90,7 @@ namespace ValhallaGauntlet.Run
                 GauntletScore.RegisterRpc();
                 ValhallaGauntlet.Ui.GauntletHud.RegisterRpc();
                 ValhallaGauntlet.Arena.ArenaProps.RegisterRpc();
+                ValhallaGauntlet.Arena.ArenaPortal.RegisterRpc();
                 GauntletSounds.RegisterRpc();
                 ValhallaGauntlet.Ui.PerkPanel.RegisterRpc();
                 PerkEffects.RegisterRpc();
@@ -131,10 +132,11 @@ namespace ValhallaGauntlet.Run
                 return;
             }
             // A join while already joined: put the first things back before saving, or they'd
-            // be saved away as the arena's.
-            if (HasPutAside(me))
+            // be saved away as the arena's. An entry that can't be given back is kept, and the
+            // player keeps what they carry, rather than have the new save overwrite it.
+            if (HasPutAside(me) && !Restore(me))
             {
-                Restore(me);
+                return;
             }
             // If saving fails, nothing is removed or raised, so the player keeps their gear and
             // skills.

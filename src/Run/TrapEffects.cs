@@ -85,6 +85,8 @@ namespace ValhallaGauntlet.Run
             {
                 Clear();
                 plan = newPlan;
+                // Clear disarms, so the state just received is set again.
+                armed = isArmed;
                 foreach (LiveTrap trap in traps)
                 {
                     TrapModels.Build(trap);

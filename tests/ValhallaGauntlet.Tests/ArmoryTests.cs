@@ -196,6 +196,12 @@ namespace ValhallaGauntlet.Tests
             string stop = TestWorld.Run("arena stop");
             Assert.Contains("[message] Your own gear and skills are back.", stop);
             Assert.Equal(own, Describe(player));
+
+            // An earlier entry that can't be given back is kept, not overwritten by the next join.
+            player.m_customData["ValhallaGauntlet.PutAside"] = "unreadable";
+            TestWorld.Run("arena start");
+            Assert.Equal("unreadable", player.m_customData["ValhallaGauntlet.PutAside"]);
+            Assert.Equal(own, Describe(player));
         }
 
         [Fact]
