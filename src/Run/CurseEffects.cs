@@ -208,17 +208,11 @@ namespace ValhallaGauntlet.Run
             {
                 mirror.enabled = false;
             }
-            // Once the flags below are cleared nothing would undo what they stand for.
-            EnvMan env = EnvMan.instance;
-            if (env && forcedWeather != null && env.m_forceEnv == forcedWeather)
-            {
-                env.SetForceEnvironment("");
-            }
-            if (env && windForced)
-            {
-                env.ResetDebugWind();
-            }
             active.Clear();
+            // With no curse left, these undo the weather and wind this class forced, which
+            // nothing would undo once the flags below are cleared.
+            UpdateWeather();
+            UpdateWind();
             bait = ZDOID.None;
             heardAt = float.NegativeInfinity;
             site = null;
