@@ -63,7 +63,7 @@ namespace ValhallaGauntlet.Arena
                     known.Site = Run.ArenaSite.FromTable(known.Table);
                     // FromTable may return null. The site is then worked out again on the next
                     // call, because a null site always triggers a rebuild.
-                    known.Refresh = Time.time + 5f;
+                    known.Refresh = Time.time + RefreshSeconds;
                 }
                 if (known.Site != null && test(known.Site)) return true;
             }
