@@ -282,11 +282,11 @@ namespace ValhallaGauntlet.Arena
             }
             // A table that is gone or has lost its ZDO gives an empty line.
             if (!table || !table.IsValid()) return "";
-            int rankKey, ownerKey;
+            int waveKey, ownerKey;
             // The record's wave and holder sit under per-difficulty keys on the table's ZDO. A
             // wave of 0 or less counts as no record.
-            Run.GauntletScore.RecordKeys(difficulty, out rankKey, out ownerKey);
-            int best = table.GetZDO().GetInt(rankKey, 0);
+            Run.GauntletScore.RecordKeys(difficulty, out waveKey, out ownerKey);
+            int best = table.GetZDO().GetInt(waveKey, 0);
             if (best <= 0) return $"No record on {difficulty} yet";
             return $"Best on {difficulty}: wave {best} ({table.GetZDO().GetString(ownerKey, "")})";
         }
