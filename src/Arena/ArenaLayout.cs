@@ -202,8 +202,8 @@ internal sealed class ArenaLayout
     {
         // Uses z directly, so it holds in the local frame where side 0 faces +Z; the room spans 1
         // to 13 m past the wall face and ±8 m across, inside its walls.
-        float ar = p.z - Apothem;
-        return Mathf.Abs(p.x) <= 8f && ar >= 1f && ar <= 13f;
+        float beyond = p.z - Apothem;
+        return Mathf.Abs(p.x) <= 8f && beyond >= 1f && beyond <= 13f;
     }
 
     /// <summary>
