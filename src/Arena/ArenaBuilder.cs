@@ -73,7 +73,7 @@ internal static class ArenaBuilder
 
         // one arena per site
         Vector3 around = player.transform.position;
-        ZNetView existing = FindTable(around, out int oldPieces);
+        ZNetView existing = FindTable(around, out int _);
         // Only a centre table in range blocks a new build; tagged arena pieces without a table do
         // not.
         if (existing)
