@@ -153,12 +153,12 @@ namespace ValhallaGauntlet.Waves
             {
                 // The champion is a random elite from the highest tier present, or else the
                 // costliest candidate.
-                var pick = candidates.Where(c => c.Elite).ToList();
+                var elites = candidates.Where(c => c.Elite).ToList();
                 WaveCreature champ;
-                if (pick.Count > 0)
+                if (elites.Count > 0)
                 {
-                    int topTier = pick.Max(c => c.Tier);
-                    var top = pick.Where(c => c.Tier == topTier).ToList();
+                    int topTier = elites.Max(c => c.Tier);
+                    var top = elites.Where(c => c.Tier == topTier).ToList();
                     champ = top[rng.Next(top.Count)];
                 }
                 else
@@ -303,7 +303,7 @@ namespace ValhallaGauntlet.Waves
                 .GroupBy(o => o.Creature.Prefab + (o.Stars > 0 ? " " + new string('*', o.Stars) : "") +
                               (o.Champion ? " (champion)" : "") +
                               (o.Boss ? $" (boss, {o.BossHealthFraction * 100f:0.#}% health)" : "") +
-                              ((int)o.Traits == 0 ? "" : " [" + MonsterTraits.Names(o.Traits) + "]"))
+                              (o.Traits == MonsterTrait.None ? "" : " [" + MonsterTraits.Names(o.Traits) + "]"))
                 .OrderByDescending(g => g.Count()).Select(g => $"{g.Count()}x {g.Key}").ToArray();
 
             // Ragnarök waves list the tiers actually fielded; other kinds show the name of the
