@@ -26,7 +26,7 @@ namespace ValhallaGauntlet
         // 1 - Arena
         public static ConfigEntry<int> WallSegments, WallRows, Stations;
         // 2 - Waves
-        public static ConfigEntry<int> WavesPerTier, MonsterTraitChanceUnused_DoNotUse = null;
+        public static ConfigEntry<int> WavesPerTier;
         /// <summary>
         /// A probability from 0 to 1, read for each non-boss wave monster; ToWaveSettings copies it
         /// into WaveSettings as TraitChance.
