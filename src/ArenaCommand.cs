@@ -381,7 +381,7 @@ namespace ValhallaGauntlet
         {
             Bounds? bounds = null;
             // Bring each collider's corners into the prefab's own local space, then accumulate.
-            Matrix4x4 rootFromPrefab = prefab.transform.worldToLocalMatrix;
+            Matrix4x4 rootFromWorld = prefab.transform.worldToLocalMatrix;
 
             // Passing true also includes colliders on inactive children.
             foreach (Collider collider in prefab.GetComponentsInChildren<Collider>(true))
@@ -412,7 +412,7 @@ namespace ValhallaGauntlet
                 // Composing the prefab's world-to-local matrix with the collider's local-to-world
                 // matrix maps collider space straight into prefab space, cancelling wherever the
                 // prefab sits in the world.
-                Matrix4x4 localToRoot = rootFromPrefab * collider.transform.localToWorldMatrix;
+                Matrix4x4 localToRoot = rootFromWorld * collider.transform.localToWorldMatrix;
                 // All eight corners are transformed, not just min and max, because a rotated
                 // child's box can stick out beyond its transformed min/max pair.
                 foreach (Vector3 corner in Corners(localBounds))
