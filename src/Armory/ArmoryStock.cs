@@ -204,7 +204,7 @@ internal static class ArmoryStock
     /// handed out so far.
     private static List<string> AddSpoils(ArenaSite site, Dictionary<string, ZNetView> roles,
         int wave, int tier, int people, System.Random rng)
-        => AddSpoils(site, roles, wave, tier, Mathf.Max(0, GauntletConfig.SpoilsPerPlayer.Value) * people, 0.3, rng);
+        => AddSpoils(site, roles, wave, tier, Mathf.Max(0, GauntletConfig.SpoilsPerPlayer.Value) * people, ArmoryCatalog.UpgradeChance, rng);
 
     /// The victory hoard: two spoils per player (at least three), half of them starred upgrades.
     public static List<string> AddHoard(ArenaSite site, int wave, int people, System.Random rng)
@@ -212,7 +212,7 @@ internal static class ArmoryStock
         var tier = WavePlanner.TierFor(wave, GauntletConfig.ToWaveSettings(Difficulty.Normal));
         // Count is max(3, 2 × people): one player gets 3, four players get 8, each with a 50%
         // chance to be a starred piece.
-        return AddSpoils(site, site.FindRoles(), wave, tier, Mathf.Max(3, 2 * people), 0.5, rng);
+        return AddSpoils(site, site.FindRoles(), wave, tier, Mathf.Max(3, 2 * people), ArmoryCatalog.HoardUpgradeChance, rng);
     }
 
     /// A curse's reward: count spoils at the usual upgrade odds.
@@ -220,7 +220,7 @@ internal static class ArmoryStock
     {
         // Count comes straight from the caller; zero or less adds nothing.
         var tier = WavePlanner.TierFor(wave, GauntletConfig.ToWaveSettings(Difficulty.Normal));
-        return AddSpoils(site, site.FindRoles(), wave, tier, count, 0.3, rng);
+        return AddSpoils(site, site.FindRoles(), wave, tier, count, ArmoryCatalog.UpgradeChance, rng);
     }
 
     private static List<string> AddSpoils(ArenaSite site, Dictionary<string, ZNetView> roles,
@@ -272,7 +272,7 @@ internal static class ArmoryStock
         var berry = MakeItem("Pukeberries", 1);
         if (berry == null) return "no such item";
         // Scales with players, at least one: four players want 12.
-        var target = 3 * Mathf.Max(1, people);
+        var target = ArmoryCatalog.FoodClearersPerFighter * Mathf.Max(1, people);
         // Counts by the shared item name across all the barrel's stacks, whatever their slot.
         var have = barrel.GetInventory().GetAllItems()
             .Where(i => i.m_shared.m_name == berry.m_shared.m_name).Sum(i => i.m_stack);
