@@ -382,8 +382,8 @@ internal static class ArmoryStock
             : site.ToWorld(site.Layout.ArmoryCenter);
         // Axes follow the armor stand's orientation, or the site's facing when the stand isn't
         // loaded.
-        var right = (Vector3)(armorStand ? armorStand.transform.right : site.Facing * Vector3.right);
-        var forward = (Vector3)(armorStand ? armorStand.transform.forward : site.Facing * Vector3.forward);
+        var right = armorStand ? armorStand.transform.right : site.Facing * Vector3.right;
+        var forward = armorStand ? armorStand.transform.forward : site.Facing * Vector3.forward;
         var onSlots = new List<string>();
         var onArms = new List<string>();
         var onFloor = new List<string>();
@@ -494,8 +494,8 @@ internal static class ArmoryStock
         // height falls back to one unit above it.
         var anchor = table ? table.transform : null;
         var centre = anchor ? anchor.position : site.ToWorld(site.Layout.ArmoryCenter);
-        var sideways = (Vector3)(anchor ? anchor.right : site.Facing * Vector3.right);
-        var along = (Vector3)(anchor ? anchor.forward : site.Facing * Vector3.forward);
+        var sideways = anchor ? anchor.right : site.Facing * Vector3.right;
+        var along = anchor ? anchor.forward : site.Facing * Vector3.forward;
         var top = TableTop(table, centre.y + 1);
         // Items alternate between the two rows, so each row holds half, rounded up: 7 items give 4
         // per row.
@@ -688,8 +688,8 @@ internal static class ArmoryStock
         site.FindRoles().TryGetValue("table", out var table);
         var anchor = table ? table.transform : null;
         var centre = anchor ? anchor.position : site.ToWorld(site.Layout.ArmoryCenter);
-        var sideways = (Vector3)(anchor ? anchor.right : site.Facing * Vector3.right);
-        var along = (Vector3)(anchor ? anchor.forward : site.Facing * Vector3.forward);
+        var sideways = anchor ? anchor.right : site.Facing * Vector3.right;
+        var along = anchor ? anchor.forward : site.Facing * Vector3.forward;
         var top = TableTop(table, centre.y + 1);
         var spawned = 0;
         for (var i = 0; i < count; i++)
