@@ -96,7 +96,7 @@ internal static class ArmoryStock
         // Only drops tagged with RestockKey go here, since runItems is left false, so run items
         // and tombstones stay.
         RemoveLeftovers(site);
-        var waves = GauntletConfig.WavesPerTier.Value;
+        var wavesPerTier = GauntletConfig.WavesPerTier.Value;
         // Tier always comes from the Normal-difficulty wave settings, so arrow, food and spoils
         // tiers don't change with the chosen difficulty.
         var tier = WavePlanner.TierFor(wave, GauntletConfig.ToWaveSettings(Difficulty.Normal));
@@ -105,7 +105,7 @@ internal static class ArmoryStock
         // Cumulative walks waves 1 up to this one in order, e.g. wave 3 gathers GearFor 1, 2 and
         // 3; otherwise only this wave's list is read.
         for (var earlier = cumulative ? 1 : wave; earlier <= wave; earlier++)
-            names.AddRange(ArmoryCatalog.GearFor(earlier, waves));
+            names.AddRange(ArmoryCatalog.GearFor(earlier, wavesPerTier));
         // Unknown names come back null from MakeItem and fall out here, so gearNames holds only
         // items that could be made.
         var gear = names.Select(n => MakeItem(n, 1)).Where(i => i != null).Cast<ItemDrop.ItemData>().ToList();
@@ -232,11 +232,11 @@ internal static class ArmoryStock
         // The spoils pool by tier, capped at the last tier listed.
         var pool = ArmoryCatalog.Spoils[Mathf.Min(tier, ArmoryCatalog.Spoils.Length - 1)];
         // At least one, so the modulo below never divides by zero.
-        var waves = Mathf.Max(1, GauntletConfig.WavesPerTier.Value);
-        var owned = ArmoryCatalog.TierGearSoFar(wave, waves);
+        var wavesPerTier = Mathf.Max(1, GauntletConfig.WavesPerTier.Value);
+        var owned = ArmoryCatalog.TierGearSoFar(wave, wavesPerTier);
         // With 5 waves per tier, wave 10 gives 3 stars and wave 7 gives 2; MakeItem still clamps
         // to the item's own max quality.
-        var upgrade = wave % waves == 0 ? 3 : 2;   // a tier's last wave upgrades a star further
+        var upgrade = wave % wavesPerTier == 0 ? 3 : 2;   // a tier's last wave upgrades a star further
         var chest = FindContainer(roles, "chest");
         // The fallback spot is 1.6 units forward of the armory centre, turned by the site's
         // facing.
