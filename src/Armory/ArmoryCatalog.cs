@@ -223,7 +223,7 @@ namespace ValhallaGauntlet.Armory
         /// <summary>The items one wave adds.</summary>
         public static List<string> GearFor(int wave, int wavesPerTier)
         {
-            List<string> lines = new List<string>();
+            List<string> items = new List<string>();
             // A period below 1 is raised to 1, which keeps the division and modulo below from
             // failing on zero.
             int period = Math.Max(1, wavesPerTier);
@@ -231,7 +231,7 @@ namespace ValhallaGauntlet.Armory
             // wave 7 gives idx 6, tier 1 and step 1.
             int idx = Math.Max(1, wave) - 1;
             int tier = idx / period;
-            if (tier > MaxTier) return lines;
+            if (tier > MaxTier) return items;
             string[][] tierGear = Gear[tier];
             int step = idx % period;
             // The ceiling bounds split the groups into consecutive ranges, one per step. With 3
@@ -243,8 +243,8 @@ namespace ValhallaGauntlet.Armory
             // The ranges from all the steps together cover every group exactly once. The extra
             // bound only guards the array index.
             for (int s = start; s < end && s < tierGear.Length; s++)
-                lines.AddRange(tierGear[s]);
-            return lines;
+                items.AddRange(tierGear[s]);
+            return items;
         }
 
         /// <summary>The current tier's gear from its first wave up to this
@@ -268,7 +268,7 @@ namespace ValhallaGauntlet.Armory
             // The names are concatenated from every table and then passed through Distinct. Names
             // that appear in several tables, such as SpearFlint in Gear and Spoils, or BarleyWine
             // in ExtraMeads and BossMeads, come out only once.
-            return Gear.SelectMany(tier => tier.SelectMany(step => step))
+            return Gear.SelectMany(tier => tier.SelectMany(group => group))
                 .Concat(Spoils.SelectMany(tier => tier.Select(s => s.Item1)))
                 .Concat(Arrows)
                 .Concat(Food.SelectMany(f => f))
