@@ -59,14 +59,14 @@ namespace ValhallaGauntlet.Bots
             }
 
             GameObject clone = PrefabManager.Instance.CreateClonedPrefab(Name, Appearance);
-            var body = clone.GetComponent<Player>();
+            var player = clone.GetComponent<Player>();
 
             // A fresh Humanoid carrying the Player's field values.
             var viking = clone.AddComponent<Humanoid>();
             // Player derives from Humanoid, so every field declared on Humanoid and its bases up
             // to MonoBehaviour can be read from the Player. This must happen before the Player
             // component is destroyed below.
-            CopyFields(body, viking, typeof(MonoBehaviour));
+            CopyFields(player, viking, typeof(MonoBehaviour));
 
             viking.m_name = "Viking";
             viking.m_faction = Character.Faction.Players;
@@ -80,29 +80,29 @@ namespace ValhallaGauntlet.Bots
             viking.m_randomArmor = new GameObject[0];
             viking.m_randomShield = new GameObject[0];
 
-            var ai2 = clone.AddComponent<MonsterAI>();
+            var botAi = clone.AddComponent<MonsterAI>();
             // The Goblin's AI settings are copied first; the assignments below then override them.
-            CopyFields(ai, ai2, typeof(MonoBehaviour));
-            ai2.m_viewRange = 50f;
-            ai2.m_alertRange = 50f;
-            ai2.m_enableHuntPlayer = false;
-            ai2.m_attackPlayerObjects = false;
-            ai2.m_fleeIfLowHealth = 0f;
-            ai2.m_fleeIfHurtWhenTargetCantBeReached = false;
-            ai2.m_fleeIfNotAlerted = false;
-            ai2.m_afraidOfFire = false;
-            ai2.m_avoidFire = false;
-            ai2.m_aggravatable = false;
-            ai2.m_passiveAggresive = false;
-            ai2.m_sleeping = false;
-            ai2.m_randomMoveRange = 2f;
+            CopyFields(ai, botAi, typeof(MonoBehaviour));
+            botAi.m_viewRange = 50f;
+            botAi.m_alertRange = 50f;
+            botAi.m_enableHuntPlayer = false;
+            botAi.m_attackPlayerObjects = false;
+            botAi.m_fleeIfLowHealth = 0f;
+            botAi.m_fleeIfHurtWhenTargetCantBeReached = false;
+            botAi.m_fleeIfNotAlerted = false;
+            botAi.m_afraidOfFire = false;
+            botAi.m_avoidFire = false;
+            botAi.m_aggravatable = false;
+            botAi.m_passiveAggresive = false;
+            botAi.m_sleeping = false;
+            botAi.m_randomMoveRange = 2f;
             // A new list and new effect lists, so the bot does not share or mutate the Goblin's
             // references copied above.
-            ai2.m_consumeItems = new List<ItemDrop>();
-            ai2.m_idleSound = new EffectList();
-            ai2.m_alertedEffects = new EffectList();
-            ai2.m_spawnMessage = "";
-            ai2.m_deathMessage = "";
+            botAi.m_consumeItems = new List<ItemDrop>();
+            botAi.m_idleSound = new EffectList();
+            botAi.m_alertedEffects = new EffectList();
+            botAi.m_spawnMessage = "";
+            botAi.m_deathMessage = "";
 
             // These are removed only after both CopyFields calls, because the first one reads from
             // the Player.
