@@ -430,11 +430,11 @@ internal class GauntletBot : MonoBehaviour
             // Hits with no attacker and self-hits are never blocked.
             if (attacker && attacker != __instance)
             {
-                bool attackerBot = victimBot || IsBot(attacker);
+                bool anyBot = victimBot || IsBot(attacker);
                 // The hit is blocked when one side is a bot and the other side is a player or a
                 // bot. Player-to-player hits pass through, since neither side is a bot.
-                bool involvesPlayer = (__instance.IsPlayer() || victimBot) && (attacker.IsPlayer() || IsBot(attacker));
-                if (attackerBot && involvesPlayer) return false; // no harm between bots and players or each other
+                bool bothPlayersOrBots = (__instance.IsPlayer() || victimBot) && (attacker.IsPlayer() || IsBot(attacker));
+                if (anyBot && bothPlayersOrBots) return false; // no harm between bots and players or each other
             }
             // Every remaining hit on a bot, including hits with no attacker, is scaled by the
             // config value.
