@@ -273,7 +273,7 @@ namespace ValhallaGauntlet.Ui
                     ? "The curse challenge's pick: every card a tier better! " + GauntletPerks.Picks(hud.PerkPicks) + " to spend."
                     : GauntletPerks.Picks(hud.PerkPicks) + " to spend. Perks last the rest of the run.");
 
-            for (int i = 0; i < hud.PerkOffer.Length && i < 3; i++)
+            for (int i = 0; i < hud.PerkOffer.Length && i < GauntletPerks.OfferSize; i++)
             {
                 // Cards are centred around x = 0 with a 20-unit gap. With three cards, each step
                 // is 295 + 20 = 315, so they land at -315, 0 and 315; two cards land at -157.5 and
