@@ -438,14 +438,14 @@ internal static class GauntletPerks
         // unboosted and every tier present, 62 passes commons (62 − 35 = 27) and lands in rare (27
         // − 30 < 0).
         var pick = rng.NextDouble() * total;
-        var firstPresent = 0;
+        var lastWeighted = 0;
         for (var tier = 0; tier < TierCount; tier++)
         {
             // Absent and zero-weight tiers are skipped, so only tiers that count toward the total
             // can be returned.
             if (!has[tier] || weights[tier] <= 0f)
                 continue;
-            firstPresent = tier;
+            lastWeighted = tier;
             pick -= weights[tier];
             if (pick < 0)
                 return (PerkTier)tier;
@@ -453,7 +453,7 @@ internal static class GauntletPerks
 
         // Reached only when rounding keeps pick from dropping below zero; it returns the last tier
         // that had weight.
-        return (PerkTier)firstPresent;
+        return (PerkTier)lastWeighted;
     }
 
     private static string Percent(float share)
