@@ -132,8 +132,8 @@ internal class PerkEffects : MonoBehaviour
         // Only the local player is affected. Two Fleet Footed steps and one Jotunn's Blood step
         // give 1.10 × 0.92 = 1.012.
         if (!IsLocal(player)) return 1f;
-        return (1f + Steps(Perk.FleetFooted) * 0.05f) *
-               (1f - Steps(Perk.JotunnsBlood) * 0.08f);
+        return (1f + Steps(Perk.FleetFooted) * GauntletPerks.FleetFootedSpeed) *
+               (1f - Steps(Perk.JotunnsBlood) * GauntletPerks.GiantSlow);
     }
 
     static void HearBattleCry(int n, string from)
@@ -143,18 +143,18 @@ internal class PerkEffects : MonoBehaviour
         // shown as "+30%".
         if (!player || player.IsDead() || n <= 0) return;
         bool fresh = Time.time >= cryUntil;
-        player.AddStamina(n * 20f);
+        player.AddStamina(n * GauntletPerks.BattleCryStamina);
         // A cry during an open window keeps the larger bonus and restarts the six seconds; only a
         // fresh window shows the effect and message.
-        cryDamage = Mathf.Max(fresh ? 0f : cryDamage, n * 0.1f);
-        cryUntil = Time.time + 6f;
+        cryDamage = Mathf.Max(fresh ? 0f : cryDamage, n * GauntletPerks.BattleCryDamage);
+        cryUntil = Time.time + GauntletPerks.BattleCrySeconds;
         if (!fresh) return;
         PerkFx.Show(PerkFxKind.BattleCry, player.transform.position, Vector3.zero);
         // The caster is named unless the name is empty or it is the local player.
-        string toot = string.IsNullOrEmpty(from) || from == player.GetPlayerName()
+        string caster = string.IsNullOrEmpty(from) || from == player.GetPlayerName()
             ? "" : $" ({from})";
         player.Message(MessageHud.MessageType.TopLeft,
-            $"Battle Cry{toot}! +{Mathf.RoundToInt(cryDamage * 100f)}% damage for a few seconds.", 0, null);
+            $"Battle Cry{caster}! +{Mathf.RoundToInt(cryDamage * 100f)}% damage for a few seconds.", 0, null);
     }
 
     static void UpdateGiants(Player local)
@@ -176,7 +176,7 @@ internal class PerkEffects : MonoBehaviour
             // are set back to 1.
             if (syncd <= 0 && !giants.Contains(player)) continue;
             // Each step adds 30% size, so two steps give a scale of 1.6.
-            float scale = 1f + Mathf.Max(0, syncd) * 0.3f;
+            float scale = 1f + Mathf.Max(0, syncd) * GauntletPerks.GiantScale;
             // The 0.01 tolerance stops the transform from being rewritten on every pass.
             if (Mathf.Abs(player.transform.localScale.x - scale) > 0.01f)
                 player.transform.localScale = Vector3.one * scale;
@@ -194,10 +194,10 @@ internal class PerkEffects : MonoBehaviour
             if (!PerkEffects.IsLocal(__instance)) return;
             // Hearty adds 15 health per step and Jotunn's Blood adds 50, so two Hearty steps and
             // one Jotunn's step add 80.
-            hp += PerkEffects.Steps(Perk.Hearty) * 15f +
-                  PerkEffects.Steps(Perk.JotunnsBlood) * 50f;
-            stamina += PerkEffects.Steps(Perk.DeepLungs) * 15f;
-            eitr += PerkEffects.Steps(Perk.EitrWell) * 25f;
+            hp += PerkEffects.Steps(Perk.Hearty) * GauntletPerks.HeartyHealth +
+                  PerkEffects.Steps(Perk.JotunnsBlood) * GauntletPerks.GiantHealth;
+            stamina += PerkEffects.Steps(Perk.DeepLungs) * GauntletPerks.DeepLungsStamina;
+            eitr += PerkEffects.Steps(Perk.EitrWell) * GauntletPerks.EitrWellEitr;
         }
     }
 
@@ -208,7 +208,7 @@ internal class PerkEffects : MonoBehaviour
         {
             if (!PerkEffects.IsLocal(__instance.m_character)) return;
             // Second Wind adds 20% regeneration per step: three steps multiply it by 1.6.
-            staminaMultiplier *= 1f + PerkEffects.Steps(Perk.SecondWind) * 0.2f;
+            staminaMultiplier *= 1f + PerkEffects.Steps(Perk.SecondWind) * GauntletPerks.SecondWindRegen;
         }
     }
 
@@ -223,7 +223,7 @@ internal class PerkEffects : MonoBehaviour
             // 10% cheaper per Featherweight step, floored at 10% of the cost: four steps give 0.6,
             // and nine or more give 0.1.
             if (steps > 0)
-                __0 *= Mathf.Max(0.1f, 1f - steps * 0.1f);
+                __0 *= Mathf.Max(0.1f, 1f - steps * GauntletPerks.FeatherweightSaving);
         }
     }
 
@@ -264,7 +264,7 @@ internal class PerkEffects : MonoBehaviour
             {
                 // Thorns is taken from the damage before Thick Skin reduces it: a 50-point hit
                 // with two steps reflects 20, and anything below 1 is not sent.
-                float reflected = hit.GetTotalDamage() * steps * 0.2f;
+                float reflected = hit.GetTotalDamage() * steps * GauntletPerks.ThornsShare;
                 if (reflected >= 1f)
                 {
                     var thorns = new HitData();
@@ -284,7 +284,7 @@ internal class PerkEffects : MonoBehaviour
             if (thick <= 0) return;
             // Thick Skin cuts 8% per step, floored at 10% of the damage: three steps leave 0.76 of
             // it.
-            hit.m_damage.Modify(Mathf.Max(0.1f, 1f - thick * 0.08f));
+            hit.m_damage.Modify(Mathf.Max(0.1f, 1f - thick * GauntletPerks.ThickSkinBlock));
         }
     }
 
@@ -316,7 +316,7 @@ internal class PerkEffects : MonoBehaviour
             // Only a hit that would take health to zero or below uses a charge.
             if (dealt <= 0f || before - dealt > 0f || PerkEffects.undyingUsed >= charges) return;
             PerkEffects.undyingUsed++;
-            PerkEffects.untouchableUntil = Time.time + 2f;
+            PerkEffects.untouchableUntil = Time.time + GauntletPerks.UndyingSeconds;
             // Scales the hit to leave exactly 1 health: at 30 health, 50 damage becomes 50 × 29/50
             // = 29. At 1 health or less the factor is 0.
             hit.m_damage.Modify(Mathf.Max(0f, before - 1f) / dealt);
@@ -361,7 +361,7 @@ internal class PerkEffects : MonoBehaviour
             float radius = GauntletPerks.SlamRadius(steps);
             // Each step adds 40% of the parried damage: 30 damage with two steps deals 24 blunt
             // damage to each arena monster in the radius.
-            float damage = __state * steps * 0.4f;
+            float damage = __state * steps * GauntletPerks.ShieldSlamShare;
             Vector3 center = __instance.transform.position;
             var hits = new List<Character>();
             Character.GetCharactersInRange(center, radius, hits);
@@ -436,7 +436,7 @@ internal class PerkEffects : MonoBehaviour
             __state = __instance.m_attackRange;
             // Each step adds 25% reach, so two steps multiply the range by 1.5; __state keeps the
             // original for Postfix, and 0 means the range was not changed.
-            __instance.m_attackRange *= 1f + steps * 0.25f;
+            __instance.m_attackRange *= 1f + steps * GauntletPerks.GiantReach;
         }
 
         static void Postfix(Attack __instance, float __state)
