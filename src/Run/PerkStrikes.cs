@@ -109,7 +109,7 @@ namespace ValhallaGauntlet.Run
             {
                 return;
             }
-            float shock = dealt * 0.3f;
+            float shock = dealt * GauntletPerks.ChainShare;
             // A hit of under about 1.67 damage gives a shock below 0.5, and then no chain starts.
             if (shock < 0.5f)
             {
@@ -124,7 +124,7 @@ namespace ValhallaGauntlet.Run
                 // The shared list is cleared before every query, so results from earlier jumps
                 // aren't considered again.
                 near.Clear();
-                Character.GetCharactersInRange(from.transform.position, 8f, near);
+                Character.GetCharactersInRange(from.transform.position, GauntletPerks.ChainRange, near);
                 Character next = null;
                 float nearest = float.MaxValue;
                 foreach (Character c in near)
@@ -170,7 +170,7 @@ namespace ValhallaGauntlet.Run
         {
             // The chance is 20% per step: 2 steps throw 40% of hits, and 5 or more throw every
             // hit; bosses are never thrown.
-            if (steps <= 0 || target.IsBoss() || Random.value >= steps * 0.2f)
+            if (steps <= 0 || target.IsBoss() || Random.value >= steps * GauntletPerks.YeeterChance)
             {
                 return;
             }
@@ -214,7 +214,7 @@ namespace ValhallaGauntlet.Run
         {
             // The chance is 5% per step, so 2 steps charm one hit in ten; the host decides on and
             // performs the charm.
-            if (steps <= 0 || target.IsBoss() || Random.value >= steps * 0.05f)
+            if (steps <= 0 || target.IsBoss() || Random.value >= steps * GauntletPerks.LokiChance)
             {
                 return;
             }
@@ -242,11 +242,11 @@ namespace ValhallaGauntlet.Run
                 // 30% per step on a target below 30% health. With Berserker 2, no Battle Cry and
                 // Executioner 1 on a monster at 25%, the factor is 1 + 0.2 + 0.3 = 1.5, so a 40
                 // damage hit becomes 60.
-                float factor = 1f + Steps(Perk.Berserker) * 0.1f + PerkEffects.BattleCryDamage;
+                float factor = 1f + Steps(Perk.Berserker) * GauntletPerks.BerserkerDamage + PerkEffects.BattleCryDamage;
                 int execute = Steps(Perk.Executioner);
-                if (execute > 0 && __instance.GetHealthPercentage() < 0.3f)
+                if (execute > 0 && __instance.GetHealthPercentage() < GauntletPerks.ExecutionerBelow)
                 {
-                    factor += execute * 0.3f;
+                    factor += execute * GauntletPerks.ExecutionerDamage;
                 }
                 if (factor != 1f)
                 {
@@ -262,15 +262,15 @@ namespace ValhallaGauntlet.Run
                 }
                 // Per step, 15% of the hit is added as frost, 25% as poison and 20% as fire: a 60
                 // damage hit with Frostbite 1 gains 9 frost.
-                hit.m_damage.m_frost += dealt * Steps(Perk.Frostbite) * 0.15f;
-                hit.m_damage.m_poison += dealt * Steps(Perk.Venom) * 0.25f;
-                hit.m_damage.m_fire += dealt * Steps(Perk.Firebrand) * 0.2f;
+                hit.m_damage.m_frost += dealt * Steps(Perk.Frostbite) * GauntletPerks.FrostbiteShare;
+                hit.m_damage.m_poison += dealt * Steps(Perk.Venom) * GauntletPerks.VenomShare;
+                hit.m_damage.m_fire += dealt * Steps(Perk.Firebrand) * GauntletPerks.FirebrandShare;
 
                 int drain = Steps(Perk.Bloodthirst);
                 if (drain > 0 && !player.IsDead())
                 {
                     // Heals 4% of the hit per step: 60 damage with Bloodthirst 2 heals 4.8.
-                    float healed = dealt * drain * 0.04f;
+                    float healed = dealt * drain * GauntletPerks.BloodthirstShare;
                     if (healed > 0f)
                     {
                         player.Heal(healed, true);
@@ -299,10 +299,9 @@ namespace ValhallaGauntlet.Run
                 }
                 // Registered wherever the character lives, so whoever owns it when the call
                 // arrives is the one that acts on it.
-                Character c = __instance;
                 __instance.m_nview.Register<Vector3>(LaunchRpc, delegate (long sender, Vector3 dir)
                 {
-                    PerkStrikes.Launch(c, dir);
+                    PerkStrikes.Launch(__instance, dir);
                 });
             }
         }
@@ -334,8 +333,8 @@ namespace ValhallaGauntlet.Run
                 {
                     return;
                 }
-                int wings = Steps(Perk.SplittingShot);
-                if (wings <= 0)
+                int steps = Steps(Perk.SplittingShot);
+                if (steps <= 0)
                 {
                     return;
                 }
@@ -351,7 +350,7 @@ namespace ValhallaGauntlet.Run
                 {
                     // One pair per step, each at SplitAngle times its index on either side of the
                     // aim: 2 steps fire 4 extra shots at ±6° and ±12°.
-                    for (int pair = 1; pair <= wings * 2 / 2; pair++)
+                    for (int pair = 1; pair <= steps * GauntletPerks.SplitArrows / 2; pair++)
                     {
                         for (int side = -1; side <= 1; side += 2)
                         {
