@@ -114,7 +114,7 @@ internal sealed class MonsterTraitEffects : MonoBehaviour
                 Run = run,
                 Wave = wave,
                 Damage = damage,
-                Due = Time.time + 1.25f,
+                Due = Time.time + MonsterTraits.BurstDelay,
                 Ring = MakeRing(center)
             });
         });
@@ -169,9 +169,9 @@ internal sealed class MonsterTraitEffects : MonoBehaviour
             if (KnownArenas.InArmory(c.transform.position) ||
                 !KnownArenas.Near(c.transform.position, 0f)) continue;
             Vector3 center = c.GetCenterPoint();
-            // 16 is 4 squared, matching the 4 m ring: a center 3 m away (9) is hit, one 5 m away
+            // The radius squared, 16 for the 4 m ring: a center 3 m away (9) is hit, one 5 m away
             // (25) is not.
-            if ((center - burst.Position).sqrMagnitude > 16f) continue;
+            if ((center - burst.Position).sqrMagnitude > MonsterTraits.BurstRadius * MonsterTraits.BurstRadius) continue;
             int mask = LayerMask.GetMask("Default", "static_solid", "piece", "terrain");
             // Solid geometry between the blast and the target's center blocks the damage.
             if (Physics.Linecast(burst.Position, center, mask,
@@ -215,7 +215,7 @@ internal sealed class MonsterTraitEffects : MonoBehaviour
         {
             float angle = i * Mathf.PI * 2f / line.positionCount;
             line.SetPosition(i, center + new Vector3(
-                Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * 4f);
+                Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * MonsterTraits.BurstRadius);
         }
         return ring;
     }
@@ -244,14 +244,14 @@ internal sealed class MonsterTraitEffects : MonoBehaviour
     private static class FastCreature
     {
         private static void Postfix(Character __instance, ref float __result)
-        { if (MonsterTraitEffects.Has(__instance, MonsterTrait.Fast)) __result *= 1.3f; }
+        { if (MonsterTraitEffects.Has(__instance, MonsterTrait.Fast)) __result *= MonsterTraits.SpeedMultiplier; }
     }
 
     [HarmonyPatch(typeof(Humanoid), "GetAttackSpeedFactorMovement")]
     private static class FastHumanoid
     {
         private static void Postfix(Humanoid __instance, ref float __result)
-        { if (MonsterTraitEffects.Has(__instance, MonsterTrait.Fast)) __result *= 1.3f; }
+        { if (MonsterTraitEffects.Has(__instance, MonsterTrait.Fast)) __result *= MonsterTraits.SpeedMultiplier; }
     }
 
     [HarmonyPatch(typeof(Character), "ApplyDamage")]
@@ -259,11 +259,11 @@ internal sealed class MonsterTraitEffects : MonoBehaviour
     {
         private static void Prefix(Character __instance, HitData hit)
         {
-            // Applied only on the monster's owner; Modify(0.7f) scales every damage type, so 100
-            // damage becomes 70.
+            // Applied only on the monster's owner; Modify scales every damage type, so 100 damage
+            // becomes 70.
             if (hit != null && MonsterTraitEffects.Owned(__instance) &&
                 MonsterTraitEffects.Has(__instance, MonsterTrait.Armored))
-                hit.m_damage.Modify(0.7f);
+                hit.m_damage.Modify(MonsterTraits.ArmoredDamage);
         }
     }
 
