@@ -95,7 +95,7 @@ namespace ValhallaGauntlet.Run
                 // count check.
                 if (brains.Count == 0)
                     return true;
-                if (!brains.TryGetValue(__instance, out GoldenFuling fling))
+                if (!brains.TryGetValue(__instance, out GoldenFuling fuling))
                     return true;
 
                 ZNetView nview = __instance.m_nview;
@@ -110,7 +110,7 @@ namespace ValhallaGauntlet.Run
                     return true; // the normal death path
 
                 // The owner runs Think in place of the game's AI.
-                fling.Think(dt);
+                fuling.Think(dt);
                 __result = true;
                 return false;
             }
@@ -187,10 +187,10 @@ namespace ValhallaGauntlet.Run
             character.m_acceleration = Mathf.Max(character.m_acceleration, 1.5f);
 
             ZDO zdo = character.m_nview.GetZDO();
-            var fling = character.gameObject.AddComponent<GoldenFuling>();
+            var fuling = character.gameObject.AddComponent<GoldenFuling>();
             // Falls back to the current position and a 12 m roam when the ZDO holds no values.
-            fling.home = zdo.GetVec3(HomeKey, character.transform.position);
-            fling.roam = zdo.GetFloat(RoamKey, 12f);
+            fuling.home = zdo.GetVec3(HomeKey, character.transform.position);
+            fuling.roam = zdo.GetFloat(RoamKey, 12f);
 
             foreach (Renderer r in character.GetComponentsInChildren<Renderer>(true))
             {
@@ -200,7 +200,7 @@ namespace ValhallaGauntlet.Run
                 {
                     if (!mat)
                         continue;
-                    fling.materials.Add(mat);
+                    fuling.materials.Add(mat);
                     if (mat.HasProperty("_Color"))
                         mat.color = Color.Lerp(mat.color, Gold, 0.8f);
                     if (mat.HasProperty("_EmissionColor"))
