@@ -259,9 +259,9 @@ namespace ValhallaGauntlet.Run
             int old = targets.FindIndex(t => t.Id == following);
             for (int step = 1; step <= targets.Count; step++)
             {
-                Target asked = targets[(old + step) % targets.Count];
-                if (!Body(asked.Id)) continue;
-                following = asked.Id;
+                Target candidate = targets[(old + step) % targets.Count];
+                if (!Body(candidate.Id)) continue;
+                following = candidate.Id;
                 view = View.Follow;
                 return;
             }
@@ -272,8 +272,8 @@ namespace ValhallaGauntlet.Run
         {
             // Opens the view on the first frame, since this patch can run before Update.
             Sync();
-            bool key = !InputBlocked();
-            if (key)
+            bool canSteer = !InputBlocked();
+            if (canSteer)
             {
                 if (ZInput.GetKeyDown(KeyCode.Alpha1, false)) Sit();
                 if (ZInput.GetKeyDown(KeyCode.Alpha2, false)) view = View.Free;
@@ -289,7 +289,7 @@ namespace ValhallaGauntlet.Run
             Quaternion rotation = Quaternion.Euler(pitch, yaw, 0f);
 
             if (view == View.Seat) position = seat;
-            else if (view == View.Free && key)
+            else if (view == View.Free && canSteer)
             {
                 // A pressed key gives 1 and its opposite -1; both together cancel to 0.
                 float Axis(KeyCode a, KeyCode b) => (ZInput.GetKey(a, false) ? 1f : 0f) - (ZInput.GetKey(b, false) ? 1f : 0f);
