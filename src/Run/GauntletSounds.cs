@@ -67,7 +67,7 @@ namespace ValhallaGauntlet.Run
             }
             // Target 0 addresses every peer instead of a single uid; each receiver still runs its
             // own distance check in Play.
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, SoundRpc, (int)sound, at);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, SoundRpc, (int)sound, at);
         }
 
         public static void RegisterRpc()
@@ -320,10 +320,10 @@ namespace ValhallaGauntlet.Run
             // A tier past the table, such as 10, clamps to the last entry, and a negative tier
             // uses the first.
             int tier = Mathf.Clamp(state.Tier, 0, BiomeMusic.Length - 1);
-            bool mighty = state.Phase == RunPhase.Spawning || state.Phase == RunPhase.Fighting;
+            bool fighting = state.Phase == RunPhase.Spawning || state.Phase == RunPhase.Fighting;
             // The boss theme plays only during Spawning and Fighting, so the biome theme returns
             // between a boss wave's fights.
-            return state.Boss && mighty ? BossMusic[Mathf.Min(tier, BossMusic.Length - 1)] : BiomeMusic[tier];
+            return state.Boss && fighting ? BossMusic[Mathf.Min(tier, BossMusic.Length - 1)] : BiomeMusic[tier];
         }
 
         /// <summary>
