@@ -362,7 +362,7 @@ namespace ValhallaGauntlet.Run
         private void Update()
         {
             // The host has gone quiet: drop the curses
-            if (active.Count > 0 && Time.time - heardAt > 8f)
+            if (active.Count > 0 && Time.time - heardAt > GauntletCurses.StaleSeconds)
             {
                 // Each curse goes through its lift hook, so the wet effect and bait cache clear as
                 // if the host had ended them.
