@@ -71,11 +71,11 @@ namespace ValhallaGauntlet.Run
         }
 
         /// <summary>The arena's traps, and whether they are armed.</summary>
-        public static void Receive(int newPlan, bool isArmed, double isArmedAt, List<LiveTrap> traps)
+        public static void Receive(int newPlan, bool isArmed, double newArmedAt, List<LiveTrap> traps)
         {
             heardAt = Time.time;
             armed = isArmed;
-            armedAt = isArmedAt;
+            armedAt = newArmedAt;
 
             // A different plan or trap count means a different layout, so the old models are
             // destroyed and every trap gets a new one. Otherwise the layout is taken to be the
@@ -149,16 +149,16 @@ namespace ValhallaGauntlet.Run
 
             // Seconds since arming on the GauntletTraps.Now clock, or -1 while unarmed; animation
             // receives this value either way.
-            var untilArmed = armed ? GauntletTraps.Now - armedAt : -1;
+            var sinceArmed = armed ? GauntletTraps.Now - armedAt : -1;
 
             foreach (LiveTrap trap in live)
             {
-                TrapModels.Animate(trap, untilArmed);
+                TrapModels.Animate(trap, sinceArmed);
             }
 
             // Traps only hurt from three seconds after arming. Example: armedAt 100 and Now 102.5
             // give 2.5, so the traps already move but nothing is hurt yet.
-            if (!armed || untilArmed < 3)
+            if (!armed || sinceArmed < 3)
             {
                 return;
             }
@@ -171,7 +171,7 @@ namespace ValhallaGauntlet.Run
             }
             scanAt = Time.time + ScanSeconds;
 
-            Hurt(untilArmed);
+            Hurt(sinceArmed);
         }
 
         /// <summary>
