@@ -141,7 +141,7 @@ namespace ValhallaGauntlet.Run
             }
 
             // After eight seconds without a Receive the traps are treated as gone and removed.
-            if (Time.time - heardAt > 8f)
+            if (Time.time - heardAt > GauntletTraps.StaleSeconds)
             {
                 Clear();
                 return;
@@ -158,7 +158,7 @@ namespace ValhallaGauntlet.Run
 
             // Traps only hurt from three seconds after arming. Example: armedAt 100 and Now 102.5
             // give 2.5, so the traps already move but nothing is hurt yet.
-            if (!armed || sinceArmed < 3)
+            if (!armed || sinceArmed < TrapPlan.GraceSeconds)
             {
                 return;
             }
@@ -216,7 +216,7 @@ namespace ValhallaGauntlet.Run
                 Vector3 feet = c.transform.position;
                 // A character's radius widens every trap's reach, capped at 0.6 so a large
                 // creature is not hit from far off; a radius of 1.2 counts as 0.6.
-                float width = Mathf.Min(c.GetRadius(), 0.6f);
+                float width = Mathf.Min(c.GetRadius(), MaxWidth);
 
                 for (var i = 0; i < live.Count; i++)
                 {
@@ -251,11 +251,11 @@ namespace ValhallaGauntlet.Run
             switch (kind)
             {
                 case TrapKind.Spikes:
-                    return 1f;
+                    return TrapPlan.SpikeTick;
                 case TrapKind.FireVent:
-                    return 0.5f;
+                    return TrapPlan.VentTick;
                 default:
-                    return 1.5f;
+                    return TrapPlan.SweeperCooldown;
             }
         }
 
@@ -292,20 +292,20 @@ namespace ValhallaGauntlet.Run
                 {
                     // Only a vent in its Flame state hurts, and only up to three metres above its
                     // base.
-                    if (up > 3f || TrapPlan.Vent(trap.Slot, since) != VentState.Flame)
+                    if (up > TrapPlan.FlameHeight || TrapPlan.Vent(trap.Slot, since) != VentState.Flame)
                     {
                         return false;
                     }
                     d.y = 0f;
                     // Flat distance only. With a width of 0.6 the reach is 1.6 + 0.3 = 1.9.
-                    return d.magnitude <= 1.6f + width / 2f;
+                    return d.magnitude <= TrapPlan.VentRadius + width / 2f;
                 }
 
                 default:
                 {
                     // The sweep is a moving straight edge: what counts is how far along and across the
                     // beam's current line the character stands.
-                    if (up > 0.775f)
+                    if (up > TrapPlan.BeamTop)
                     {
                         // Feet above 0.775, the top of the beam as TrapModels builds it (0.55 up
                         // plus half its 0.45 thickness), pass over it.
