@@ -142,22 +142,22 @@ namespace ValhallaGauntlet.Run
         private static Template Primitive(PrimitiveType type, Material material, Vector3 size)
         {
             // The collider is removed at once, so no copy made from this template carries one.
-            GameObject cube = GameObject.CreatePrimitive(type);
-            cube.name = $"trap_{type}";
-            cube.transform.SetParent(holder.transform, false);
-            var collider = cube.GetComponent<Collider>();
+            GameObject shape = GameObject.CreatePrimitive(type);
+            shape.name = $"trap_{type}";
+            shape.transform.SetParent(holder.transform, false);
+            var collider = shape.GetComponent<Collider>();
             if (collider)
             {
                 Object.DestroyImmediate(collider);
             }
-            var renderer = cube.GetComponent<Renderer>();
+            var renderer = shape.GetComponent<Renderer>();
             if (renderer && material)
             {
                 renderer.sharedMaterial = material;
             }
             // These bounds are given rather than measured: the cube is one unit on each side, and
             // the cylinder uses the size Create passes.
-            return new Template { Prefab = cube, Bounds = new Bounds(Vector3.zero, size) };
+            return new Template { Prefab = shape, Bounds = new Bounds(Vector3.zero, size) };
         }
 
         private static Material StoneMaterial()
@@ -469,11 +469,9 @@ namespace ValhallaGauntlet.Run
 
         private static void BuildSweeper(LiveTrap trap, Transform root)
         {
-            var postHeight = PostHeight;
-
             // The post is 0.4 wide and 1.2 tall, standing on the ground.
-            Place(post ?? cylinder, root, new Vector3(0f, postHeight / 2f, 0f),
-                new Vector3(PostWidth, postHeight, PostWidth));
+            Place(post ?? cylinder, root, new Vector3(0f, PostHeight / 2f, 0f),
+                new Vector3(PostWidth, PostHeight, PostWidth));
 
             // Only the post is solid; the swinging beam has no collider of its own.
             var solid = new GameObject("post_solid");
@@ -485,12 +483,12 @@ namespace ValhallaGauntlet.Run
                 solid.layer = piece;
             }
             solid.transform.SetParent(root, false);
-            solid.transform.localPosition = new Vector3(0f, postHeight / 2f, 0f);
-            var box = solid.AddComponent<CapsuleCollider>();
+            solid.transform.localPosition = new Vector3(0f, PostHeight / 2f, 0f);
+            var capsule = solid.AddComponent<CapsuleCollider>();
             // Direction 1 is the Y axis, so the capsule stands upright like the post.
-            box.direction = 1;
-            box.radius = PostWidth / 2f;
-            box.height = postHeight;
+            capsule.direction = 1;
+            capsule.radius = PostWidth / 2f;
+            capsule.height = PostHeight;
 
             var arm = new GameObject("beam");
             arm.transform.SetParent(root, false);
@@ -525,11 +523,11 @@ namespace ValhallaGauntlet.Run
             var scale = new Vector3();
             for (var a = 0; a < 3; a++)
             {
-                Vector3 object_a = turn * Axis(a);
+                Vector3 turned = turn * Axis(a);
                 // Finds which parent axis this axis lands on. The turn between two basis axes is a
                 // quarter turn or none, so one component is near ±1.
-                var asset_a = Mathf.Abs(object_a.x) > 0.5f ? 0 : Mathf.Abs(object_a.y) > 0.5f ? 1 : 2;
-                scale[a] = size[asset_a] / Mathf.Max(0.01f, bounds.size[a]);
+                var onto = Mathf.Abs(turned.x) > 0.5f ? 0 : Mathf.Abs(turned.y) > 0.5f ? 1 : 2;
+                scale[a] = size[onto] / Mathf.Max(0.01f, bounds.size[a]);
             }
 
             GameObject copy = Object.Instantiate(template.Prefab, parent, false);
