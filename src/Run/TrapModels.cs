@@ -398,13 +398,13 @@ namespace ValhallaGauntlet.Run
                 // Example: stakes 1.4 wide give round(6 / 1.4) = 4 stakes, each 1.5 wide, centred
                 // at -2.25, -0.75, 0.75 and 2.25. A span under 0.5 counts as 0.5, and the count
                 // stays between 1 and 8.
-                var count = Mathf.Clamp(Mathf.RoundToInt(6f / span), 1, 8);
-                float step = 6f / count;
+                var count = Mathf.Clamp(Mathf.RoundToInt(TrapPlan.StripLength / span), 1, 8);
+                float step = TrapPlan.StripLength / count;
                 for (var i = 0; i < count; i++)
                 {
                     // Centred 0.25 up so each half-metre stake stands on the ground.
                     var centre = new Vector3(-3f + step * (i + 0.5f), 0.25f, 0f);
-                    Place(stakes, root, centre, new Vector3(step, 0.5f, PostHeight));
+                    Place(stakes, root, centre, new Vector3(step, TrapPlan.SpikeHeight, PostHeight));
                 }
                 return;
             }
@@ -412,12 +412,12 @@ namespace ValhallaGauntlet.Run
             // Without stakes: a thin slab with twelve thin posts, staggered a quarter metre to
             // either side.
             Place(cube, root, new Vector3(0f, 0.05f, 0f),
-                new Vector3(6f, 0.1f, PostHeight));
+                new Vector3(TrapPlan.StripLength, 0.1f, PostHeight));
             for (var i = 0; i < 12; i++)
             {
-                var x = -3f + 6f * (i + 0.5f) / 12f;
+                var x = -3f + TrapPlan.StripLength * (i + 0.5f) / 12f;
                 var centre = new Vector3(x, 0.25f, i % 2 == 0 ? -0.25f : 0.25f);
-                Place(cylinder, root, centre, new Vector3(0.08f, 0.5f, 0.08f));
+                Place(cylinder, root, centre, new Vector3(0.08f, TrapPlan.SpikeHeight, 0.08f));
             }
         }
 
@@ -493,13 +493,13 @@ namespace ValhallaGauntlet.Run
             var arm = new GameObject("beam");
             arm.transform.SetParent(root, false);
             // The pivot the beam turns about, 0.55 up; Animate sets its local yaw.
-            arm.transform.localPosition = new Vector3(0f, 0.55f, 0f);
+            arm.transform.localPosition = new Vector3(0f, TrapPlan.BeamHeight, 0f);
 
             // The log reaches at least one metre each way from the post, centred on the pivot.
             // keepUp false lets Place turn a log lying along any axis onto z.
             var length = Mathf.Max(1f, trap.Size);
             Place(log ?? cylinder, arm.transform, Vector3.zero,
-                new Vector3(0.45f, 0.45f, length * 2f), false);
+                new Vector3(TrapPlan.BeamThickness, TrapPlan.BeamThickness, length * 2f), false);
 
             trap.Beam = arm.transform;
         }
