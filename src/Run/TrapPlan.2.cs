@@ -117,7 +117,7 @@ namespace ValhallaGauntlet.Run
         {
             // Zero when traps are disabled or the wave is before FirstWave; otherwise the
             // configured strip count, clamped to 0..4.
-            return !s.Enabled || wave < s.FirstWave ? 0 : Clamp(s.SpikeStrips, 0, 4);
+            return !s.Enabled || wave < s.FirstWave ? 0 : Clamp(s.SpikeStrips, 0, MaxSpikeStrips);
         }
 
         // How many non-spike traps a wave carries: one at the first wave, and one more
