@@ -565,7 +565,7 @@ namespace ValhallaGauntlet.Run
             // With an 8 m chain and the fighters 9 m apart, stretch is 1, resist is 0.35 + 0.65 ×
             // 1/3 ≈ 0.57 and the target pull is 2.5 m/s.
             float resist = Mathf.Lerp(BaseResist, 1f, Mathf.Clamp01(stretch / Slack));
-            float angle = Mathf.Min(MaxPull, stretch * Stiffness);
+            float pull = Mathf.Min(MaxPull, stretch * Stiffness);
 
             // On the ground the game steers from character.m_currentVel (run, dodge, momentum),
             // not from the rigidbody it blends towards, so the push is worked out against the
@@ -578,12 +578,12 @@ namespace ValhallaGauntlet.Run
                 // Moving away at 4 m/s, 43% of it survives plus the 2.5 pull, -1.73 + 2.5 = 0.77,
                 // so 4.77 m/s is added; moving toward at 1 m/s is raised to 2.5, adding 1.5;
                 // moving toward faster than the pull adds nothing.
-                added = (along < 0f ? along * (1f - resist) + angle : Mathf.Max(along, angle)) - along;
+                added = (along < 0f ? along * (1f - resist) + pull : Mathf.Max(along, pull)) - along;
             }
             else
             {
                 // In the air only the shortfall up to the target is added, never a brake.
-                added = Mathf.Max(0f, angle - Vector3.Dot(body.linearVelocity, direction));
+                added = Mathf.Max(0f, pull - Vector3.Dot(body.linearVelocity, direction));
             }
             // VelocityChange applies the difference straight to the speed, ignoring mass; a
             // difference of 0.01 m/s or less is skipped.
