@@ -3257,14 +3257,14 @@ namespace ValhallaGauntlet.Run
             if (ZRoutedRpc.instance == null) return;
             const float radius = 15f;
             float radiusSq = radius * radius;
-            foreach (Fighter f2 in fighters)
+            foreach (Fighter listener in fighters)
             {
                 // Only player fighters with a character hear the cry.
-                if (f2.IsBot || f2.Character.IsNone()) continue;   // no character, no one to hear it
+                if (listener.IsBot || listener.Character.IsNone()) continue;   // no character, no one to hear it
                 // Uses the position from the last maintenance pass.
-                if ((f2.Position - at).sqrMagnitude > radiusSq) continue;
+                if ((listener.Position - at).sqrMagnitude > radiusSq) continue;
                 // The host is addressed by its own routed id.
-                ZRoutedRpc.instance.InvokeRoutedRPC(PeerTarget(f2.PeerId), "ValhallaGauntlet_BattleCry", steps, f.Name);
+                ZRoutedRpc.instance.InvokeRoutedRPC(PeerTarget(listener.PeerId), "ValhallaGauntlet_BattleCry", steps, f.Name);
             }
         }
 
