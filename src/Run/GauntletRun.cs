@@ -3213,8 +3213,8 @@ namespace ValhallaGauntlet.Run
             // 0.25 = 100, half fire and half blunt.
             if (blast > 0 && maxHealth > 0) Blast(f, victim, at, maxHealth * blast * 0.25f);
             // Battle Cry fires with the fighter's steps.
-            int whoops = f.Perks.Steps(Perk.BattleCry);
-            if (whoops > 0) Cry(f, at, whoops);
+            int cry = f.Perks.Steps(Perk.BattleCry);
+            if (cry > 0) Cry(f, at, cry);
         }
 
         /// <summary>Corpse Blast: half fire, half blunt damage to every other monster of the wave within 4 m of the kill.</summary>
