@@ -1083,8 +1083,8 @@ namespace ValhallaGauntlet.Run
                 hurry += " | next group of " + groupSize + " within " + Mathf.CeilToInt(Mathf.Max(0, groupTimer)) + "s";
             string names = string.Join(", ", fighters.Select(f => f.Name + (f.InFight ? "" : " (out)")).ToArray());
             // The monsters in mobs that AliveCount leaves out are the strays that joined.
-            int afterlings = mobs.Count - AliveCount;
-            string aliveText = afterlings > 0 ? AliveCount + " (+" + afterlings + " joined)" : "" + AliveCount;
+            int joined = mobs.Count - AliveCount;
+            string aliveText = joined > 0 ? AliveCount + " (+" + joined + " joined)" : "" + AliveCount;
             string perkText = PerksOn ? " | perks: " + PerkSummary() : "";
             return "Wave " + Wave + " (" + Difficulty + ")" + kind + " | " + Phase + hurry + frozen +
                    " | alive " + aliveText + " | queued " + queue.Count + " | kills " + Kills +
