@@ -2314,11 +2314,11 @@ namespace ValhallaGauntlet.Run
         {
             // Any fuling still out leaves with the wave, unless it's already dying.
             FulingEscapes("The Golden Fuling slipped away with the end of the wave.");
-            int bonusPicks = 0;
+            int boostedPicks = 0;
             string perkText = "";
             // Perks are worked out before Wave++ and LiftCurses, since they read the wave's curses
             // and harpoon.
-            int wavePicks = beaten ? BeatenWavePicks(out perkText, out bonusPicks) : 0;
+            int wavePicks = beaten ? BeatenWavePicks(out perkText, out boostedPicks) : 0;
             challengeTaken = waveHarpooned = false;           // the wave's over: its bonuses don't carry on
             // From here on Wave is the coming wave.
             Wave++;
@@ -2332,7 +2332,7 @@ namespace ValhallaGauntlet.Run
             curseReward = 0;
             // Wolves go and charmed monsters are released with the wave.
             ClearAllies();
-            GrantPerks(wavePicks, bonusPicks);
+            GrantPerks(wavePicks, boostedPicks);
             ReadyBots();
             // The intermission starts before the roll, since HandOutTorches only acts in
             // Intermission.
