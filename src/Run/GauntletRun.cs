@@ -2440,8 +2440,8 @@ namespace ValhallaGauntlet.Run
 
                 // A player fighter whose peer is gone may be taken over by a player of the same
                 // name.
-                bool hasPlayers = players.Any(p => p.PeerId == f.PeerId);
-                bool rejoined = !hasPlayers && TryRejoin(f);
+                bool present = players.Any(p => p.PeerId == f.PeerId);
+                bool rejoined = !present && TryRejoin(f);
 
                 bool matched = false;
                 foreach (GauntletPlayer p in players)
