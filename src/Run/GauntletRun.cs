@@ -1192,9 +1192,9 @@ namespace ValhallaGauntlet.Run
                     // and the wave is down to nextGroupWhenLeft. Example: NextGroupWhenLeft 0.5
                     // with groups of 6 gives 3, so the next group comes once 3 or fewer of the
                     // wave's own are alive.
-                    bool fighting = sinceGroup >= MinGroupGap &&
-                                    AliveCount <= nextGroupWhenLeft;
-                    if (groupTimer <= 0 || fighting) SpawnGroup();
+                    bool early = sinceGroup >= MinGroupGap &&
+                                 AliveCount <= nextGroupWhenLeft;
+                    if (groupTimer <= 0 || early) SpawnGroup();
                     // SpawnGroup may leave orders queued when MaxAlive is reached or no pen is
                     // open; Spawning then carries on until the queue is empty.
                     if (queue.Count == 0) Phase = RunPhase.Fighting;
