@@ -3100,11 +3100,11 @@ namespace ValhallaGauntlet.Run
         {
             if (site == null) return;
             // A gallery at the run's end shows no one as fallen.
-            bool inFight = !ending && (Phase == RunPhase.Spawning || Phase == RunPhase.Fighting);
+            bool waveOn = !ending && (Phase == RunPhase.Spawning || Phase == RunPhase.Fighting);
             // Live fighters in the fight with a body, bots included, are listed for everyone.
             var living = fighters.Where(f => f.WasAlive && f.InFight && !f.Self.IsNone()).ToList();
             // A point above and beyond the arena's edge, from the layout's rows and apothem.
-            Vector3 stone = site.ToWorld(new Vector3(0, site.Layout.Rows * 2f + 3f, site.Layout.Apothem + 2f));
+            Vector3 seat = site.ToWorld(new Vector3(0, site.Layout.Rows * 2f + 3f, site.Layout.Apothem + 2f));
             // One number per send, shared by every fighter's copy.
             long numbered = ++gallerySequence;
             foreach (Fighter f in fighters.Where(f => !f.IsBot))
@@ -3114,9 +3114,9 @@ namespace ValhallaGauntlet.Run
                 zpkg.Write(numbered);                                 // calls landing out of order never win
                 // Fallen only if the fighter died during the wave now being fought and is still
                 // dead.
-                zpkg.Write(inFight && f.GalleryWave == Wave && !f.WasAlive);
+                zpkg.Write(waveOn && f.GalleryWave == Wave && !f.WasAlive);
                 zpkg.Write(site.Center);
-                zpkg.Write(stone);
+                zpkg.Write(seat);
                 zpkg.Write(site.Radius);
                 zpkg.Write(living.Count);
                 foreach (Fighter b in living) { zpkg.Write(b.Self); zpkg.Write(b.Name); }
