@@ -3211,7 +3211,7 @@ namespace ValhallaGauntlet.Run
             int blast = f.Perks.Steps(Perk.CorpseBlast);
             // Example: a kill of a 200-health monster with 2 Corpse Blast steps deals 200 * 2 *
             // 0.25 = 100, half fire and half blunt.
-            if (blast > 0 && maxHealth > 0) Blast(f, victim, at, maxHealth * blast * 0.25f);
+            if (blast > 0 && maxHealth > 0) Blast(f, victim, at, maxHealth * blast * GauntletPerks.CorpseBlastShare);
             // Battle Cry fires with the fighter's steps.
             int cry = f.Perks.Steps(Perk.BattleCry);
             if (cry > 0) Cry(f, at, cry);
@@ -3223,7 +3223,7 @@ namespace ValhallaGauntlet.Run
             PerkFx.Broadcast(PerkFxKind.Blast, at);
             // The effect plays even when no damage can be sent.
             if (ZRoutedRpc.instance == null || f.Self.IsNone()) return;
-            float radius = 4f;
+            float radius = GauntletPerks.CorpseBlastRadius;
             float radiusSq = radius * radius;
             foreach (Mob mob in mobs)
             {
@@ -3255,7 +3255,7 @@ namespace ValhallaGauntlet.Run
         private void Cry(Fighter f, Vector3 at, int steps)
         {
             if (ZRoutedRpc.instance == null) return;
-            const float radius = 15f;
+            const float radius = GauntletPerks.BattleCryRange;
             float radiusSq = radius * radius;
             foreach (Fighter listener in fighters)
             {
@@ -3374,7 +3374,7 @@ namespace ValhallaGauntlet.Run
             if (zdo == null) return;
             bool fresh = !charmed.ContainsKey(id);
             // A second cast restarts the 10 seconds from now.
-            charmed[id] = Time.time + 10f;                         // a second cast just lasts longer
+            charmed[id] = Time.time + GauntletPerks.LokiSeconds;   // a second cast just lasts longer
             // An already charmed monster isn't tamed again.
             if (!fresh) return;                                    // still charmed from the previous cast
             SetTamed(zdo, true);
