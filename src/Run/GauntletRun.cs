@@ -1068,25 +1068,25 @@ namespace ValhallaGauntlet.Run
             string kind = CurrentPlan != null && Phase != RunPhase.Intermission
                 ? " [" + WavePlanner.KindName(CurrentPlan.Kind) + ", " + WavePlanner.Biomes(CurrentPlan) + "]"
                 : "";
-            string hurry = Phase == RunPhase.Intermission ? " " + Mathf.CeilToInt(PhaseTimer) + "s" : "";
-            if (Chained) hurry += " | HARPOONED";
-            else if (harpoonNext && Phase == RunPhase.Intermission) hurry += " | next wave harpooned";
-            if (activeCurses.Count > 0) hurry += " | CURSED: " + GauntletCurses.List(activeCurses);
-            else if (nextCurses.Count > 0 && Phase == RunPhase.Intermission) hurry += " | next wave cursed: " + GauntletCurses.List(nextCurses);
-            if (!bait.IsNone()) hurry += " | delicious: " + baitName;
+            string details = Phase == RunPhase.Intermission ? " " + Mathf.CeilToInt(PhaseTimer) + "s" : "";
+            if (Chained) details += " | HARPOONED";
+            else if (harpoonNext && Phase == RunPhase.Intermission) details += " | next wave harpooned";
+            if (activeCurses.Count > 0) details += " | CURSED: " + GauntletCurses.List(activeCurses);
+            else if (nextCurses.Count > 0 && Phase == RunPhase.Intermission) details += " | next wave cursed: " + GauntletCurses.List(nextCurses);
+            if (!bait.IsNone()) details += " | delicious: " + baitName;
             if (traps.Count > 0)
-                hurry += trapsArmed
+                details += trapsArmed
                     ? " | traps: " + TrapPlan.Describe(traps)
                     : " | next wave's traps: " + TrapPlan.Describe(traps);
             string frozen = Paused ? " | PAUSED: the host is too far away to spawn" : "";
             if (queue.Count > 0 && Phase == RunPhase.Spawning)
-                hurry += " | next group of " + groupSize + " within " + Mathf.CeilToInt(Mathf.Max(0, groupTimer)) + "s";
+                details += " | next group of " + groupSize + " within " + Mathf.CeilToInt(Mathf.Max(0, groupTimer)) + "s";
             string names = string.Join(", ", fighters.Select(f => f.Name + (f.InFight ? "" : " (out)")).ToArray());
             // The monsters in mobs that AliveCount leaves out are the strays that joined.
             int joined = mobs.Count - AliveCount;
             string aliveText = joined > 0 ? AliveCount + " (+" + joined + " joined)" : "" + AliveCount;
             string perkText = PerksOn ? " | perks: " + PerkSummary() : "";
-            return "Wave " + Wave + " (" + Difficulty + ")" + kind + " | " + Phase + hurry + frozen +
+            return "Wave " + Wave + " (" + Difficulty + ")" + kind + " | " + Phase + details + frozen +
                    " | alive " + aliveText + " | queued " + queue.Count + " | kills " + Kills +
                    " | fighters: " + names + perkText;
         }
