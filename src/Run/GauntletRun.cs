@@ -1296,22 +1296,22 @@ namespace ValhallaGauntlet.Run
             challengeTaken = acceptedCurse != null && activeCurses.Contains(acceptedCurse.Value);
             if (!challengeTaken) curseReward = 0;         // the challenge wasn't taken on: no bonus either
             // TierNames is indexed by the plan's tier without a range check here, unlike SendHud.
-            string plan = CreatureCatalog.TierNames[CurrentPlan.Tier];
+            string tierName = CreatureCatalog.TierNames[CurrentPlan.Tier];
             if (CurrentPlan.Kind == WaveKind.Boss)
             {
                 SpawnOrder? leader = CurrentPlan.Orders.FirstOrDefault(o => o.Boss);
                 // A boss wave with twin bosses names both and their share of health; a missing
                 // leader is worded "a boss" by DisplayName.
                 Announce(leader != null && leader.BossCount == 2
-                    ? "Wave " + Wave + ": TWIN BOSSES! Two " + DisplayName(leader) + " lead the " + plan +
+                    ? "Wave " + Wave + ": TWIN BOSSES! Two " + DisplayName(leader) + " lead the " + tierName +
                       " horde, each at " + (leader.BossHealthFraction * 100).ToString("0.#") + "% health!" + harpoon + weather
-                    : "Wave " + Wave + ": " + DisplayName(leader) + " leads the " + plan +
+                    : "Wave " + Wave + ": " + DisplayName(leader) + " leads the " + tierName +
                       " horde!" + harpoon + weather);
             }
             else if (CurrentPlan.Kind == WaveKind.Ragnarok)
                 Announce("Wave " + Wave + ": RAGNARÖK! " + WavePlanner.Biomes(CurrentPlan) +
                          " fight together." + harpoon + weather);
-            else Announce("Wave " + Wave + ": " + plan + "." + harpoon + weather);
+            else Announce("Wave " + Wave + ": " + tierName + "." + harpoon + weather);
             // The bait was chosen by StartCurses just above.
             if (!bait.IsNone()) Announce(baitName + " smells DELICIOUS! Every monster wants a bite.");
 
