@@ -1,6 +1,6 @@
 /*
  * Declares the per-run trap settings and the idle, warning and flame states a fire vent steps
- * through. The trap kinds themselves are declared with the trap layouts in TrapPlan.cs.
+ * through. The trap kinds themselves are declared with the trap layouts in TrapSlot.cs.
  */
 namespace ValhallaGauntlet.Run
 {
