@@ -15,7 +15,7 @@ using UnityEngine;
 namespace ValhallaGauntlet.Run
 {
     // Every perk effect shows where it happens: an arc between the monsters a chain of lightning
-    // jumps across, and a ring for Searing Pulse, the slam, the charm, Undying and Battle Cry,
+    // jumps across, and a ring for Corpse Blast, the slam, the charm, Undying and Battle Cry,
     // borrowed from the game wherever one fits. They're sent to every client through a routed
     // call and drawn locally, and only for whoever is near enough to see them.
     internal class PerkFx : MonoBehaviour
@@ -139,7 +139,7 @@ namespace ValhallaGauntlet.Run
             }
         }
 
-        // Whichever game effect fits the perk: the fireball's hit for Searing Pulse, the
+        // Whichever game effect fits the perk: the fireball's hit for Corpse Blast, the
         // sledge's for the slam, the game's own hearts where someone's been tamed, a forsaken
         // power's burst for Undying and Battle Cry. Found once, by name, and kept.
         private static bool Borrowed(PerkFxKind kind, Vector3 at)
