@@ -405,12 +405,12 @@ namespace ValhallaGauntlet.Ui
                 return null;
 
             // A BestWave of zero means there is no arena record to show.
-            bool certified = score.BestWave > 0;
+            bool hasBest = score.BestWave > 0;
             bool note = !string.IsNullOrEmpty(score.Note);
             // The height matches the rows added below: 234 for the fixed rows and margins, 30 for
             // a new-best row or 54 for a best row plus its "by" row, 24 for a note and 28 per
             // fighter. Example: an old best, no note and three fighters gives 234 + 54 + 84 = 372.
-            float height = 234 + (certified ? (score.NewBest ? 30 : 54) : 0) + (note ? 24 : 0)
+            float height = 234 + (hasBest ? (score.NewBest ? 30 : 54) : 0) + (note ? 24 : 0)
                 + 28 * score.Fighters.Count;
             GameObject panel = GUIManager.Instance.CreateWoodpanel(parent, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
                 new Vector2(0, -70), ScoreWidth, height, false);
@@ -430,9 +430,9 @@ namespace ValhallaGauntlet.Ui
             Row(root, norse, 40, GUIManager.Instance.ValheimOrange, ref y, 48, normal ? "The Gauntlet" : $"The Gauntlet: {score.Difficulty}", fit: false);
             Row(root, serif, 20, GUIManager.Instance.ValheimBeige, ref y, 30, GauntletPlayers.Localize(score.Headline));
             Row(root, serif, 20, GUIManager.Instance.ValheimBeige, ref y, 30, $"Waves beaten {score.WavesBeaten}   ·   Kills {score.Kills}   ·   Time {RunScore.Clock(score.Seconds)}");
-            if (certified && score.NewBest)
+            if (hasBest && score.NewBest)
                 Row(root, serif, 20, GUIManager.Instance.ValheimYellow, ref y, 30, $"A new best for this arena{diffTag}: wave {score.BestWave}!");
-            else if (certified)
+            else if (hasBest)
             {
                 Row(root, serif, 20, GUIManager.Instance.ValheimYellow, ref y, 30, $"This arena's best{diffTag}: wave {score.BestWave}");
                 Row(root, serif, 16, Faint, ref y, 24, "by " + score.BestBy);
